@@ -301,7 +301,7 @@ internal sealed class RaopSession : IDisposable
         // _firstSeq records the sequence announced in RTP-Info; the first audio packet must carry
         // this seq and _rtpTime.
         _firstSeq = _seq;
-        Expect(_rtsp.Request("RECORD", _uri, null, null, new()
+        Expect(_rtsp.Request("RECORD", _uri, null, null, new Dictionary<string, string>
         {
             ["Range"] = "npt=0-",
             ["RTP-Info"] = $"seq={_seq};rtptime={_rtpTime}",
@@ -369,7 +369,7 @@ internal sealed class RaopSession : IDisposable
         }
         Expect(announce, "ANNOUNCE");
 
-        var setup = Expect(_rtsp.Request("SETUP", _uri, null, null, new()
+        var setup = Expect(_rtsp.Request("SETUP", _uri, null, null, new Dictionary<string, string>
         {
             ["Transport"] = $"RTP/AVP/UDP;unicast;interleaved=0-1;mode=record;control_port={controlPort};timing_port={timingPort}",
         }), "SETUP");
@@ -384,7 +384,7 @@ internal sealed class RaopSession : IDisposable
         _log($"AirPlay 1 SETUP: Audio {_audioEp.Port}, Control {_controlEp.Port}, Sitzung {_rtsp.Session}");
 
         _firstSeq = _seq;
-        Expect(_rtsp.Request("RECORD", _uri, null, null, new()
+        Expect(_rtsp.Request("RECORD", _uri, null, null, new Dictionary<string, string>
         {
             ["Range"] = "npt=0-",
             ["RTP-Info"] = $"seq={_seq};rtptime={_rtpTime}",
@@ -433,8 +433,8 @@ internal sealed class RaopSession : IDisposable
         byte[] Key(string info) => HKDF.DeriveKey(HashAlgorithmName.SHA512, srp.SessionKey, 32,
             Encoding.ASCII.GetBytes("Control-Salt"), Encoding.ASCII.GetBytes(info));
 
-        srp.Process(m1[Tlv8.Salt], m1[Tlv8.PubKey]);
-        var body2 = Tlv8.Encode((Tlv8.State, new byte[] { 3 }), (Tlv8.PubKey, srp.PublicA), (Tlv8.Proof, srp.ClientProof));
+        srp.Process(m1[Tlv8.Salt], m1[Tlv8.PublicKey]);
+        var body2 = Tlv8.Encode((Tlv8.State, new byte[] { 3 }), (Tlv8.PublicKey, srp.PublicA), (Tlv8.Proof, srp.ClientProof));
         var m3 = Tlv8.Decode(Expect(_rtsp.Request("POST", "/pair-setup", body2, "application/octet-stream", hap), "pair-setup M3").Body);
         if (m3.TryGetValue(Tlv8.Error, out var e3)) throw new IOException($"Pairing abgelehnt (Fehler {e3[0]})");
 

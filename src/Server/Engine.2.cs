@@ -139,7 +139,7 @@ namespace MultiRoomPlayer.Server
             Save();
         }
 
-        public (byte[], string, string)? Art(int id)
+        public (byte[] data, string type, string etag)? Art(int id)
         {
             TrackInfo track; TrackMeta meta;
             lock (_gate)
@@ -177,7 +177,7 @@ namespace MultiRoomPlayer.Server
             return null;
         }
 
-        public (byte[], string, string)? Thumb(int id, int size)
+        public (byte[] data, string type, string etag)? Thumb(int id, int size)
         {
             // Sizes snap to three buckets so the thumbnail cache holds at most three files per
             // track and ETags stay stable; e.g. 200 becomes 320, 1000 becomes 640, and zero or

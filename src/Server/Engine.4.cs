@@ -269,6 +269,11 @@ internal sealed partial class Engine
 			}
 		}
 
+		/// <summary>Ein Eingang (Browser, AirPlay-Sender) läuft wie der Systemklang, mit der Verzögerung
+		/// seiner Quelle; Dispose der Quelle meldet dem Sender das Ende.</summary>
+		private void RunInput(PushPcmSource source, List<(string Ip, double Volume)> devices, CancellationTokenSource stop)
+			=> SystemLoop(devices, () => source, stop.Token, source.Latency);
+
 		/// <summary>Liest den Titel der Tonquelle für die Anzeige. Ohne gewähltes
 		/// Programm gilt das erste aktive.</summary>
 		private void UpdateSystemTitle()

@@ -2,12 +2,6 @@ using System.Security.Cryptography;
 using IO = System.IO;
 using System.Text.Json;
 using MultiRoomPlayer.AirPlay;
-using MultiRoomPlayer.Radio;
-using MultiRoomPlayer.Audio;
-using MultiRoomPlayer.Library;
-using MultiRoomPlayer.Cloud;
-using MultiRoomPlayer.Streams;
-using MultiRoomPlayer.System;
 
 namespace MultiRoomPlayer.Server;
 
@@ -160,7 +154,7 @@ internal sealed partial class Engine
     private void Save() => E.Save();
     private PlaylistFile? FindList(string id) => E.FindList(id);
     private List<int> IdsOf(PlaylistFile l) => E.IdsOf(l);
-    private (byte[] Bytes, string Mime, string Text)? Art(int id) => E.Art(id);
+    private (byte[] Data, string Mime, string Text)? Art(int id) => E.Art(id);
     private IReadOnlyList<AudioAppInfo> ListAudioApps() => E.ListAudioApps();
 
     /// <summary>Nur das, was die Zone persönlich trägt.</summary>
@@ -427,7 +421,7 @@ internal sealed partial class Engine
     /// </summary>
     public bool IsPlaying => _thread is { IsAlive: true } && _stopCts is not { IsCancellationRequested: true };
 
-    public (byte[] Bytes, string Mime)? Cover()
+    public (byte[] data, string type)? Cover()
     {
       lock (_gate)
       {

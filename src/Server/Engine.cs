@@ -6,11 +6,92 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using MultiRoomPlayer.AirPlay;
 
 namespace MultiRoomPlayer.Server;
 
 sealed partial class Engine
 {
+    public const string MainZoneId = "main";
+
+    readonly object _gate = new();
+    readonly string _settingsPath, _playlistDir, _artDir;
+    readonly Licensing _lic = new();
+    readonly RadioBrowser _radio = new();
+    readonly List<Zone> _zones = new();
+    readonly List<TrackInfo> _all = new();
+    readonly Dictionary<int, TrackInfo> _byId = new();
+    readonly Dictionary<string, int> _idByPath = new();
+    readonly Dictionary<string, TrackMeta> _meta = new();
+    readonly List<DeviceState> _devices = new();
+    readonly List<RadioStation> _favorites = new();
+    readonly HashSet<string> _excluded = new(), _m3uFolders = new();
+    readonly List<Schedule> _schedules = new();
+    readonly List<ScheduleLogEntry> _scheduleLog = new();
+    List<PlaylistFile> _userLists = new(), _folderLists = new();
+    string _musicDir;
+    int _crossfade;
+    bool _crossfadeAlbum, _airplay2Input, _scanning, _discovering;
+    string? _updateDismissed, _latestVersion, _updateError;
+    DateTime? _updateChecked;
+    int _libraryVersion, _playlistsVersion, _foldersVersion = -1;
+    object _folders = Array.Empty<object>();
+    CancellationTokenSource? _metaCts;
+    Timer? _clock, _updateTimer;
+    static (DateTime At, List<IPAddress> Ips) _lanIps = (DateTime.MinValue, []);
+    string _statusText = "Bereit";
+    long _statusAt;
+    string _status { get => _statusText; set { _statusText = value; _statusAt = Environment.TickCount64; } }
+
+    public string ConfigDir { get; }
+    /// <summary>Systemklang-Erfassung und Programm-Ton; setzt das Windows-Programm vor dem Bau des Engines.</summary>
+    public static Func<IPcmSource>? SystemSoundFactory { get; set; }
+    public static IAppAudio? AppAudio { get; set; }
+    public Func<object>? HomeKitState { get; set; }
+    public Func<bool>? AccessEnabled { get; set; }
+
+    public static void Log(string message)
+    {
+        var line = $"{DateTime.Now:HH:mm:ss} {message}";
+        Console.WriteLine(line);
+        lock (RecentLog) { RecentLog.Enqueue(line); while (RecentLog.Count > 200) RecentLog.Dequeue(); }
+    }
+
+    public Engine(string musicDir, string configDir)
+    {
+        ConfigDir = configDir;
+        _musicDir = musicDir;
+        _settingsPath = Path.Combine(configDir, "settings.json");
+        _playlistDir = Path.Combine(configDir, "playlists");
+        _artDir = Path.Combine(configDir, "thumbs");
+        SecureStore.Init(configDir);
+        SavedSettings s = new();
+        try { if (SecureStore.ReadText(_settingsPath) is { } text) s = JsonSerializer.Deserialize<SavedSettings>(text) ?? s; }
+        catch (Exception e) { Log("Einstellungen nicht lesbar: " + e.Message); }
+        if (Platform != "docker" && !string.IsNullOrWhiteSpace(s.MusicDir)) _musicDir = s.MusicDir;
+        _crossfade = Math.Clamp(s.Crossfade, 0, 12);
+        _crossfadeAlbum = s.CrossfadeAlbum;
+        _airplay2Input = s.AirPlay2Input;
+        _updateDismissed = s.UpdateDismissed;
+        _devices.AddRange(s.Devices);
+        foreach (var d in _devices.Where(d => d.Eq != null)) Equalizer.Set(d.Host, d.Eq);
+        _excluded.UnionWith(s.ExcludedFolders);
+        _m3uFolders.UnionWith(s.M3uFolders);
+        _favorites.AddRange(s.Favorites);
+        // The main zone's own values stand at the top of the file; its name and history in its zone entry.
+        var savedMain = s.Zones.FirstOrDefault(z => z.Id == MainZoneId);
+        Main = new Zone(this, MainZoneId, savedMain?.Name)
+        { _volume = Math.Clamp(s.Volume, 0, 100), _shuffle = s.Shuffle, _repeat = s.Repeat, _queueToRestore = s.Queue, _historyToRestore = savedMain?.History };
+        _zones.Add(Main);
+        foreach (var z in s.Zones.Where(z => z.Id != MainZoneId && !string.IsNullOrEmpty(z.Id)))
+            _zones.Add(new Zone(this, z.Id, z.Name)
+            { _volume = Math.Clamp(z.Volume, 0, 100), _shuffle = z.Shuffle, _repeat = z.Repeat, _queueToRestore = z.Queue, _historyToRestore = z.History });
+        LoadMeta();
+        LoadSchedules();
+        LoadUserPlaylists();
+        StartClock();
+    }
+
     /// <summary>Für die Installation (Windows/Linux) frei wählbarer Musikordner; Docker hat den fest im Container gemounteten /music.</summary>
     public bool SetMusicDir(string path)
     {
@@ -305,7 +386,7 @@ sealed partial class Engine
     }
 
     /// <summary>Liste als .m3u8-Text zum Download (Premium).</summary>
-    public (string Name, string Text)? ExportPlaylist(string id)
+    public (string name, string m3u)? ExportPlaylist(string id)
     {
         if (!_lic.IsLicensed) return null;
         PlaylistFile? l; lock (_gate) l = FindList(id);

@@ -22,4 +22,20 @@ namespace MultiRoomPlayer.Server {
         public List<RadioStation> Favorites { get; set; } = new();
         public List<SavedZone> Zones { get; set; } = new();
     }
+
+    /// <summary>Eine Zone in den Einstellungen; Warteschlange und Verlauf als Pfade, damit sie einen neuen Scan überstehen.</summary>
+    sealed class SavedZone {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public int Volume { get; set; } = 40;
+        public bool Shuffle { get; set; }
+        public bool Repeat { get; set; }
+        public List<string> Queue { get; set; } = new();
+        public List<SavedPlay> History { get; set; } = new();
+    }
+
+    sealed class SavedPlay {
+        public string Path { get; set; }
+        public System.DateTime At { get; set; }
+    }
 }

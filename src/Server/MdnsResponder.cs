@@ -315,7 +315,7 @@ internal sealed class MdnsResponder : IDisposable
         a.Zip(b).All(p => string.Equals(p.First, p.Second, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Liest einen Namen, folgt Verweisen; setzt pos hinter den Namen an der ursprünglichen Stelle.</summary>
-    static string[]? ReadName(byte[] d, ref int pos)
+    internal static string[]? ReadName(byte[] d, ref int pos)
     {
         var labels = new List<string>();
         var p = pos; var hops = 0; var jumped = false;

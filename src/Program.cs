@@ -41,9 +41,16 @@ namespace MultiRoomPlayer
     {
         private const string InstanceName = "MultiRoomPlayer.com.App";
 
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern bool AttachConsole(int processId);
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")] static extern nint GetStdHandle(int which);
+
         [STAThread]
         static int Main(string[] args)
         {
+            // A window program has no console: the test modes write to the caller's, unless their
+            // output is redirected (then it already has a handle).
+            if (args.Length > 0 && args[0] is "--license-test" or "--apps" or "--capture-test" or "--test" && GetStdHandle(-11) == 0)
+                AttachConsole(-1);
             // The licensing test uses the same stored state as the app; the last line shows
             // whether deactivation leaves the reloaded state changed.
             if (args.Length >= 1 && args[0] == "--license-test")
@@ -70,7 +77,7 @@ namespace MultiRoomPlayer
             // omitted.
             if (args.Length >= 2 && args[0] == "--capture-test")
                 return AppCaptureTest.Capture(args[1], args.Length > 2 ? int.Parse(args[2]) : 5);
-            if (args.Length >= 3 && args[0] == "--test")
+            if (args.Length >= 2 && args[0] == "--test" && (args.Length >= 3 || args[1] == "find"))
             {
                 try
                 {

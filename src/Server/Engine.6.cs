@@ -102,7 +102,7 @@ internal sealed partial class Engine
                 Log($"AirPlay-Eingang {name}: {reason}");
                 return null;
             }
-            var source = new PushPcmSource(AirPlayLatency.NormalSamples);
+            var source = new PushPcmSource(AirPlayLatency.NormalSamples, 44100);
             // Endet der Eingang in der Zone (Stopp, anderer Titel), erfährt es der Sender.
             source.Closed += sender.Stop;
             if (!zone.PlayInput(source, sender.Name)) { source.Dispose(); return null; }

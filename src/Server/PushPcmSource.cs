@@ -1,75 +1,82 @@
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+
 namespace MultiRoomPlayer.Server;
 
-/// <summary>
-/// Eine Tonquelle, in die ein Eingang (Browser, AirPlay-Sender) PCM schreibt. Read blockiert nie:
-/// liegt nichts vor, kommt Stille, denn der Strom zu den Lautsprechern darf nicht abreißen. Nach
-/// Complete endet sie, sobald alles gelesen ist.
-/// </summary>
+/// <summary>Ein Eingang, dessen Ton von außen kommt (Browser, AirPlay-Sender): Write schiebt s16le
+/// Stereo in der Rate der Quelle (Browser 48 kHz, AirPlay 44,1 kHz), Read liefert 44,1 kHz und
+/// blockiert nie - fehlt Ton, kommt Stille, damit die Lautsprecher verbunden bleiben.</summary>
 internal sealed class PushPcmSource : IPcmSource
 {
-    private readonly object _lock = new();
-    private byte[] _buf = new byte[1 << 16];
-    private int _start, _count;
-    private bool _complete;
+    // Before playing (and after running dry) this much is gathered first, so a writer whose
+    // packets arrive unevenly does not crackle.
+    private static readonly TimeSpan Prefill = TimeSpan.FromMilliseconds(100);
+    private readonly BufferedWaveProvider _buffer;
+    private readonly IWaveProvider _pcm;
+    private readonly byte[] _carry = new byte[4];
+    private int _carried;
+    private bool _waiting = true;
+    private volatile bool _complete;
+    private int _closed;
 
-    public PushPcmSource(int latency) => Latency = latency;
+    public PushPcmSource(int latency, int rate = 48000)
+    {
+        Latency = latency;
+        // A full buffer drops new data instead of throwing; reads pad short data with silence.
+        _buffer = new BufferedWaveProvider(new WaveFormat(rate, 16, 2))
+        { BufferDuration = TimeSpan.FromSeconds(4), DiscardOnBufferOverflow = true, ReadFully = true };
+        _pcm = rate == 44100 ? _buffer
+            : new SampleToWaveProvider16(new WdlResamplingSampleProvider(_buffer.ToSampleProvider(), 44100));
+    }
+
+    /// <summary>Verzögerung der Lautsprecher in Samples bei 44,1 kHz (AirPlayLatency).</summary>
     public int Latency { get; }
     public bool Disposed { get; private set; }
+    /// <summary>Einmal beim Dispose: der Eingang ist beendet (Stopp, andere Wiedergabe).</summary>
     public event Action? Closed;
 
     public void Write(ReadOnlySpan<byte> pcm)
     {
-        lock (_lock)
+        // Only whole frames go in; a frame split across two writes (a socket receive can end
+        // anywhere) is held back, or left and right would swap for the rest of the stream.
+        lock (_carry)
         {
-            if (_count + pcm.Length > _buf.Length)
+            if (_carried > 0)
             {
-                var bigger = new byte[Math.Max(_buf.Length * 2, _count + pcm.Length)];
-                CopyOut(bigger.AsSpan(0, _count));
-                _buf = bigger;
-                _start = 0;
+                int n = Math.Min(4 - _carried, pcm.Length);
+                pcm[..n].CopyTo(_carry.AsSpan(_carried));
+                _carried += n; pcm = pcm[n..];
+                if (_carried < 4) return;
+                _buffer.AddSamples(_carry, 0, 4);
+                _carried = 0;
             }
-            int end = (_start + _count) % _buf.Length;
-            int first = Math.Min(pcm.Length, _buf.Length - end);
-            pcm[..first].CopyTo(_buf.AsSpan(end));
-            pcm[first..].CopyTo(_buf);
-            _count += pcm.Length;
+            int whole = pcm.Length & ~3;
+            if (whole > 0) _buffer.AddSamples(pcm[..whole].ToArray(), 0, whole);
+            pcm[whole..].CopyTo(_carry);
+            _carried = pcm.Length - whole;
         }
     }
 
-    /// <summary>Kopiert die ältesten Bytes nach target, ohne sie zu entnehmen.</summary>
-    private void CopyOut(Span<byte> target)
-    {
-        int first = Math.Min(target.Length, _buf.Length - _start);
-        _buf.AsSpan(_start, first).CopyTo(target);
-        _buf.AsSpan(0, target.Length - first).CopyTo(target[first..]);
-    }
-
-    public void Complete() { lock (_lock) _complete = true; }
+    /// <summary>Der Schreiber ist fertig: Read liefert noch den Rest und dann 0.</summary>
+    public void Complete() => _complete = true;
 
     public int Read(byte[] buffer)
     {
-        lock (_lock)
+        if (_complete) { if (_buffer.BufferedBytes == 0) return 0; _waiting = false; }
+        if (_waiting && _buffer.BufferedDuration < Prefill)
         {
-            if (_count == 0 && _complete) return 0;
-            // Nur ganze Frames (4 Bytes), damit die Kanäle nicht vertauscht werden.
-            int n = Math.Min(_count, buffer.Length) & ~3;
-            CopyOut(buffer.AsSpan(0, n));
-            _start = (_start + n) % _buf.Length;
-            _count -= n;
-            if (_complete) return n;
-            // Der Schreiber ist zu spät: der Rest ist Stille.
-            Array.Clear(buffer, n, buffer.Length - n);
-            return buffer.Length;
+            Array.Clear(buffer);
+            return buffer.Length & ~3;
         }
+        int n = _pcm.Read(buffer, 0, buffer.Length & ~3);
+        _waiting = _buffer.BufferedBytes == 0;
+        return n;
     }
 
     public void Dispose()
     {
-        lock (_lock)
-        {
-            if (Disposed) return;
-            Disposed = true;
-        }
+        if (Interlocked.Exchange(ref _closed, 1) == 1) return;
+        Disposed = true;
         Closed?.Invoke();
     }
 }

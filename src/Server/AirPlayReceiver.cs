@@ -34,7 +34,7 @@ internal sealed class AirPlayReceiver : IDisposable
     /// <summary>Ob sich die Empfänger der Zonen gerade auch als AirPlay 2 ankündigen.</summary>
     public static bool AnnounceAirPlay2 { get; set; }
 
-    private readonly TcpListener _listener;
+    private readonly List<TcpListener> _listeners = [];
     private readonly Func<AirPlaySender, IAirPlaySink?> _open;
     private readonly Action<string> _log;
     private readonly List<MdnsResponder> _mdns = [];
@@ -54,30 +54,40 @@ internal sealed class AirPlayReceiver : IDisposable
     /// <summary>Die Instanznamen, unter denen er angekündigt ist.</summary>
     public List<string> Instances { get; } = [];
 
-    public AirPlayReceiver(string name, IPAddress address, int port, bool airplay2,
+    /// <summary>Hört auf den angegebenen Adressen, alle mit demselben Port (0: ein freier).</summary>
+    public AirPlayReceiver(string name, IPAddress[] addresses, int port, bool airplay2,
         Func<AirPlaySender, IAirPlaySink?> open, Action<string> log)
     {
         Name = name;
         AirPlay2 = airplay2;
         _open = open;
         _log = log;
-        _listener = new TcpListener(address, port);
-        _listener.Start();
-        Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-        new Thread(Accept) { IsBackground = true, Name = "AirPlay-Empfänger" }.Start();
+        string id = DeviceId.Replace(":", "");
+        Instances.Add(id + "@" + Name);
+        if (airplay2) Instances.Add(Name);
+        try
+        {
+            foreach (var address in addresses)
+            {
+                var listener = new TcpListener(address, port);
+                _listeners.Add(listener);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                new Thread(() => Accept(listener)) { IsBackground = true, Name = "AirPlay-Empfänger" }.Start();
+            }
+        }
+        catch { Dispose(); throw; }
+        Port = port;
     }
 
     /// <summary>Kündigt den Empfänger per mDNS an: _raop._tcp als "MAC@Name", mit AirPlay 2 auch _airplay._tcp.</summary>
     public void Announce()
     {
-        string id = DeviceId.Replace(":", "");
-        string host = Regex.Replace(Name, "[^A-Za-z0-9-]", "-") + "-" + id[6..];
-        Instances.Add(id + "@" + Name);
-        _mdns.Add(new MdnsResponder(id + "@" + Name, "_raop._tcp", host, Port, () =>
+        string host = Regex.Replace(Name, "[^A-Za-z0-9-]", "-") + "-" + DeviceId.Replace(":", "")[6..];
+        _mdns.Add(new MdnsResponder(Instances[0], "_raop._tcp", host, Port, () =>
             ["txtvers=1", "ch=2", "cn=0,1", "et=0,1", "sv=false", "da=true", "sr=44100", "ss=16",
              "pw=false", "vn=65537", "tp=UDP", "md=0,1,2", "am=MultiRoomPlayer"], _log));
         if (!AirPlay2) return;
-        Instances.Add(Name);
         _mdns.Add(new MdnsResponder(Name, "_airplay._tcp", host, Port, () =>
             [$"deviceid={DeviceId}", $"features=0x{Features & 0xFFFFFFFF:X},0x{Features >> 32:X}",
              "model=MultiRoomPlayer", "srcvers=366.0", "flags=0x4"], _log));
@@ -86,13 +96,13 @@ internal sealed class AirPlayReceiver : IDisposable
     // Audio (Bit 9) und AirPlay 2 mit transientem Pairing (Bits 38, 46, 48); kein PTP (Bit 41).
     private long Features => (1L << 9) | (AirPlay2 ? (1L << 38) | (1L << 46) | (1L << 48) : 0);
 
-    private void Accept()
+    private void Accept(TcpListener listener)
     {
         while (!_closed)
         {
             try
             {
-                var tcp = _listener.AcceptTcpClient();
+                var tcp = listener.AcceptTcpClient();
                 lock (_clients) _clients.Add(tcp);
                 new Thread(() => Serve(tcp)) { IsBackground = true, Name = "AirPlay-Sitzung" }.Start();
             }
@@ -464,7 +474,8 @@ internal sealed class AirPlayReceiver : IDisposable
     {
         _closed = true;
         foreach (var m in _mdns) m.Dispose();
-        try { _listener.Stop(); } catch { }
+        foreach (var l in _listeners)
+            try { l.Stop(); } catch { }
         lock (_clients)
             foreach (var c in _clients) c.Close();
     }

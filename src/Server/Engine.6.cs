@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using MultiRoomPlayer.AirPlay;
 
 namespace MultiRoomPlayer.Server;
@@ -10,6 +11,8 @@ internal sealed partial class Engine
     private readonly Dictionary<string, AirPlayReceiver> _receivers = new();
     private bool _receiversOn, _announce;
     private Timer? _receiverTimer;
+    // Die Adressen, auf denen die Empfänger hören: die, unter denen mDNS sie ankündigt.
+    private string _receiverAddresses = "";
 
     public bool AirPlay2ForZones => _airplay2Input;
 
@@ -29,6 +32,25 @@ internal sealed partial class Engine
             foreach (var r in _receivers.Values) Announce(r);
             AirPlayReceiver.AnnounceAirPlay2 = _airplay2Input && _receivers.Count > 0;
         }
+    }
+
+    /// <summary>Beim Beenden: Empfänger abbauen und abmelden.</summary>
+    public void StopAirPlayInputs()
+    {
+        _receiversOn = false;
+        _receiverTimer?.Dispose();
+        _receiverTimer = null;
+        lock (_receivers)
+        {
+            foreach (var r in _receivers.Values) Drop(r);
+            _receivers.Clear();
+        }
+    }
+
+    private static void Drop(AirPlayReceiver r)
+    {
+        foreach (var name in r.Instances) AirPlayDiscovery.Own.TryRemove(name, out _);
+        r.Dispose();
     }
 
     public object AirPlayInputInfo()
@@ -58,8 +80,9 @@ internal sealed partial class Engine
     {
         try
         {
-            r.Announce();
+            // Erst als eigen merken, dann ankündigen: eine laufende Suche listet ihn so nie.
             foreach (var name in r.Instances) AirPlayDiscovery.Own[name] = r.Port;
+            r.Announce();
         }
         catch (Exception e) { Log($"AirPlay-Empfänger {r.Name}: Ankündigung fehlgeschlagen: {e.Message}"); }
     }
@@ -69,14 +92,19 @@ internal sealed partial class Engine
         if (!_receiversOn) return;
         lock (_receivers)
         {
+            if (!_receiversOn) return;
             List<(string Id, string Name, Zone Zone)> zones;
             lock (_gate) zones = _zones.Select(z => (z.Id, z.Name ?? "Main", z)).ToList();
+            // Gehört wird auf den Adressen im Netz (unter denen mDNS ankündigt); ohne Netz auf Loopback.
+            IPAddress[] addresses = LanAddresses() is { Count: > 0 } lan ? [.. lan] : [IPAddress.Loopback];
+            string key = string.Join(",", addresses.Select(a => a.ToString()));
+            bool moved = key != _receiverAddresses;
+            _receiverAddresses = key;
             foreach (var (id, r) in _receivers.ToList())
             {
-                if (zones.Any(z => z.Id == id && z.Name == r.Name) && r.AirPlay2 == _airplay2Input) continue;
+                if (!moved && zones.Any(z => z.Id == id && z.Name == r.Name) && r.AirPlay2 == _airplay2Input) continue;
                 _receivers.Remove(id);
-                foreach (var name in r.Instances) AirPlayDiscovery.Own.TryRemove(name, out _);
-                r.Dispose();
+                Drop(r);
             }
             foreach (var (id, name, zone) in zones.Where(z => !_receivers.ContainsKey(z.Id)))
             {
@@ -84,8 +112,8 @@ internal sealed partial class Engine
                 // AirPlay 2, sonst 5000 (AirPlay 1); belegt oder weitere Zonen: ein freier.
                 int port = zone == Main ? (_airplay2Input ? 7000 : 5000) : 0;
                 AirPlayReceiver r;
-                try { r = NewReceiver(zone, name, port); }
-                catch (Exception) when (port != 0) { r = NewReceiver(zone, name, 0); }
+                try { r = NewReceiver(zone, name, addresses, port); }
+                catch (SocketException) when (port != 0) { r = NewReceiver(zone, name, addresses, 0); }
                 _receivers[id] = r;
                 if (_announce) Announce(r);
                 Log($"AirPlay-Empfänger {name}: Port {r.Port}" + (r.AirPlay2 ? " (AirPlay 1 und 2)" : ""));
@@ -94,8 +122,8 @@ internal sealed partial class Engine
         }
     }
 
-    private AirPlayReceiver NewReceiver(Zone zone, string name, int port) =>
-        new(name, IPAddress.Any, port, _airplay2Input, sender =>
+    private AirPlayReceiver NewReceiver(Zone zone, string name, IPAddress[] addresses, int port) =>
+        new(name, addresses, port, _airplay2Input, sender =>
         {
             if (!zone.CanPlayInput(out string reason))
             {

@@ -404,6 +404,7 @@ internal static class ServerHost
         // shutdown begins.
         app.Lifetime.ApplicationStarted.Register(homekit.Start);
         app.Lifetime.ApplicationStopping.Register(homekit.Dispose);
+        app.Lifetime.ApplicationStopping.Register(engine.StopAirPlayInputs);
         // Registered last so any path not matched above, such as a client-side route, gets
         // index.html.
         app.MapFallbackToFile("index.html");

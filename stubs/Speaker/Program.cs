@@ -28,7 +28,7 @@ void Report() => File.WriteAllText(output + ".json", JsonSerializer.Serialize(ne
 {
     name, volume = receiver?.Volume, protocol = sender?.Protocol, sender = sender?.Name, bytes = wav.Bytes,
 }));
-receiver = new AirPlayReceiver(name, address, port, !airplay1, s =>
+receiver = new AirPlayReceiver(name, [address], port, !airplay1, s =>
 {
     sender = s;
     Console.WriteLine($"{s.Protocol} von {s.Name}");

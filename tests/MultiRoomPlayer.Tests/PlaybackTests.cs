@@ -257,6 +257,8 @@ public class PlaybackTests
         var cut = await speaker.WaitAudio(flat.Length / 88200.0 + 1.5);
         double before = Power(flat, flat.Length / 2 - 8820, 440), after = Power(cut, cut.Length / 2 - 8820, 440);
         Assert.True(after < before / 10, $"{before} -> {after}");
+        await Ok(s, "/api/devices/eq?host=127.0.0.2");   // the curve lives per address, beyond this server
+        Assert.Null(MultiRoomPlayer.AirPlay.Equalizer.For("127.0.0.2"));
     }
 
     [Fact]

@@ -120,8 +120,9 @@ internal sealed class AirPlayReceiver : IDisposable
             while (!_closed && c.Read() is { } r)
                 s.Handle(r);
         }
-        catch (Exception e) when (e is IOException or SocketException or CryptographicException or InvalidDataException or ObjectDisposedException)
+        catch (Exception e)
         {
+            // Was ein Sender schickt, darf den Empfänger nicht beenden.
             if (!_closed) _log($"AirPlay-Empfänger {Name}: {e.Message}");
         }
         finally
@@ -348,8 +349,9 @@ internal sealed class AirPlayReceiver : IDisposable
                 }
                 else alac = p[12..];
                 int frames;
+                // Ein kaputtes Paket fällt weg, der Strom läuft weiter.
                 try { frames = decoder.Decode(alac, alac.Length, pcm); }
-                catch (InvalidDataException) { continue; }
+                catch (Exception) { continue; }
                 lock (_lock) _sink?.Write(pcm.AsSpan(0, frames * 4));
             }
         }

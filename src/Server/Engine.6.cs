@@ -38,6 +38,7 @@ internal sealed partial class Engine
     public void StopAirPlayInputs()
     {
         _receiversOn = false;
+        AirPlayReceiver.AnnounceAirPlay2 = false;
         _receiverTimer?.Dispose();
         _receiverTimer = null;
         lock (_receivers)

@@ -24,10 +24,18 @@ string output = Path.GetFullPath(Arg("--out"));
 var wav = new WavFile(output);
 AirPlaySender? sender = null;
 AirPlayReceiver? receiver = null;
-void Report() => File.WriteAllText(output + ".json", JsonSerializer.Serialize(new
+// Written whole and then moved over the old one, so a reader never sees half a file.
+void Report()
 {
-    name, volume = receiver?.Volume, protocol = sender?.Protocol, sender = sender?.Name, bytes = wav.Bytes,
-}));
+    lock (wav)
+    {
+        File.WriteAllText(output + ".tmp", JsonSerializer.Serialize(new
+        {
+            name, volume = receiver?.Volume, protocol = sender?.Protocol, sender = sender?.Name, bytes = wav.Bytes,
+        }));
+        File.Move(output + ".tmp", output + ".json", true);
+    }
+}
 receiver = new AirPlayReceiver(name, [address], port, !airplay1, s =>
 {
     sender = s;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using MultiRoomPlayer.AirPlay;
 using MultiRoomPlayer.Server;
@@ -114,5 +115,27 @@ public class AirPlayInputTests
         Assert.Equal(["Main", "Dach"], await Names(2));
         await s.Post($"/api/zones/delete?zone={id}");
         Assert.Equal(["Main"], await Names(1));
+    }
+
+    /// <summary>A sender's DMAP title and its cover (SET_PARAMETER) show in the zone's state.</summary>
+    [Fact]
+    public async Task ASendersTitleAndCoverReachTheZone()
+    {
+        using var speaker = SpeakerStandIn.Start("127.0.0.2");
+        await using var s = await RunningServer.Start(background: true);
+        await s.Post("/api/devices/add?host=127.0.0.2");
+        using var rtsp = new RtspConnection("10.77.0.1", 5000);
+        const string uri = "rtsp://10.77.0.1/1";
+        var sdp = "v=0\r\nm=audio 0 RTP/AVP 96\r\na=rtpmap:96 AppleLossless\r\na=fmtp:96 352 0 16 40 10 14 2 255 0 0 44100\r\n";
+        Assert.Equal(200, rtsp.Request("ANNOUNCE", uri, Encoding.ASCII.GetBytes(sdp), "application/sdp").Status);
+        Assert.Equal(200, rtsp.Request("SETUP", uri, null, null, new Dictionary<string, string> { ["Transport"] = "RTP/AVP/UDP;unicast;mode=record" }).Status);
+        Assert.Equal(200, rtsp.Request("RECORD", uri).Status);
+        static byte[] Item(string tag, byte[] value) =>
+            [.. Encoding.ASCII.GetBytes(tag), (byte)(value.Length >> 24), (byte)(value.Length >> 16), (byte)(value.Length >> 8), (byte)value.Length, .. value];
+        var dmap = Item("mlit", [.. Item("minm", Encoding.UTF8.GetBytes("Lied")), .. Item("asar", Encoding.UTF8.GetBytes("Band"))]);
+        rtsp.Request("SET_PARAMETER", uri, dmap, "application/x-dmap-tagged");
+        rtsp.Request("SET_PARAMETER", uri, [0xFF, 0xD8, 0xFF, 0xD9], "image/jpeg");
+        await s.WaitState(st => Input(st).ValueKind == JsonValueKind.Object
+            && Input(st).GetProperty("title").GetString() == "Band – Lied" && Input(st).GetProperty("hasCover").GetBoolean());
     }
 }

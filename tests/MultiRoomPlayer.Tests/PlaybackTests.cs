@@ -50,6 +50,20 @@ public class PlaybackTests
     static JsonElement Zone(JsonElement state, string id) =>
         state.GetProperty("zones").EnumerateArray().First(z => z.GetProperty("id").GetString() == id);
 
+    /// <summary>Full and short (last of a track) frames come back bit for bit through the receiving decoder.</summary>
+    [Theory]
+    [InlineData(352)]
+    [InlineData(17)]
+    public void AlacFramesDecodeBitForBit(int frames)
+    {
+        var pcm = new byte[frames * 4];
+        new Random(frames).NextBytes(pcm);
+        var alac = MultiRoomPlayer.AirPlay.Alac.EncodeUncompressed(pcm, frames);
+        var back = new byte[352 * 4];
+        Assert.Equal(frames, new MultiRoomPlayer.AirPlay.AlacDecoder([352, 0, 16, 40, 10, 14, 2, 255, 0, 0, 44100]).Decode(alac, alac.Length, back));
+        Assert.Equal(pcm, back[..pcm.Length]);
+    }
+
     [Fact]
     public async Task PlayOnAirPlay2PathWritesTheTrackToTheSpeaker()
     {
@@ -65,14 +79,15 @@ public class PlaybackTests
         Assert.Equal(ids[440], state.GetProperty("current").GetProperty("id").GetInt32());
     }
 
-    /// <summary>A speaker that speaks only AirPlay 1 is found by mDNS and played over RAOP.</summary>
+    /// <summary>A speaker that speaks only AirPlay 1 is found by mDNS and played over RAOP on its announced port.</summary>
     [Fact]
     public async Task PlayOnAirPlay1PathAfterDiscovery()
     {
-        using var speaker = SpeakerStandIn.Start("10.77.0.1", "Alt", airplay1: true, announce: true);
+        using var speaker = SpeakerStandIn.Start("10.77.0.1", "Alt", airplay1: true, announce: true, port: 5100);
         var (s, ids) = await Library(3, 440);
         await using var _ = s;
         await Ok(s, "/api/devices/discover");
+        Assert.Equal(5100, MultiRoomPlayer.AirPlay.AirPlayDiscovery.LegacyPort("10.77.0.1"));
         await Ok(s, "/api/devices/set?host=10.77.0.1&selected=true");
         await Ok(s, $"/api/play?id={ids[440]}");
         var audio = await speaker.WaitAudio(1.5);

@@ -15,7 +15,7 @@ internal sealed class SpeakerStandIn : IDisposable
 
     private SpeakerStandIn(Process process, string host, string wav) { _process = process; Host = host; Wav = wav; }
 
-    public static SpeakerStandIn Start(string host, string name = "Box", bool airplay1 = false, bool announce = false)
+    public static SpeakerStandIn Start(string host, string name = "Box", bool airplay1 = false, bool announce = false, int? port = null)
     {
         var baseDir = AppContext.BaseDirectory.TrimEnd('/');
         string config = Path.GetFileName(Path.GetDirectoryName(baseDir)!);
@@ -24,6 +24,7 @@ internal sealed class SpeakerStandIn : IDisposable
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in (string[])[dll, "--name", name, "--address", host, "--out", wav]) psi.ArgumentList.Add(a);
         if (airplay1) psi.ArgumentList.Add("--airplay1");
+        if (port != null) { psi.ArgumentList.Add("--port"); psi.ArgumentList.Add(port.ToString()!); }
         if (!announce) psi.ArgumentList.Add("--no-announce");
         var p = Process.Start(psi)!;
         var ready = new TaskCompletionSource();

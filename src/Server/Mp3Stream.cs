@@ -20,9 +20,12 @@ internal sealed class Mp3Stream : IAudioFile
     /// </summary>
     double _frac = 2; // Zwei leere Startschritte zum Einfüllen der Linearinterpolation
 
-    public Mp3Stream(string path)
+    public Mp3Stream(string path) : this(new MpegFile(path)) { }
+    /// <summary>Live-Stream (Radio): NLayer liest ihn vorwärts, ohne Länge und Suche.</summary>
+    public Mp3Stream(Stream stream) : this(new MpegFile(stream)) { }
+    Mp3Stream(MpegFile file)
     {
-        _file = new MpegFile(path);
+        _file = file;
         // At least one channel is assumed, so stepping and block sizing never use 0.
         _channels = Math.Max(1, _file.Channels);
         // For example, 48000 Hz gives a step of 1.0884 input frames per output frame, and 22050 Hz

@@ -84,7 +84,12 @@ internal sealed class RadioSource : IDisposable
             }
             catch (Exception e) when (!_stop.IsCancellationRequested)
             {
-                why = e is OperationCanceledException ? "Sender antwortet nicht" : e.Message;
+                why = e switch
+                {
+                    OperationCanceledException => "Sender antwortet nicht",
+                    HttpRequestException => "Keine Verbindung: " + e.Message,
+                    _ => e.Message,
+                };
             }
             catch { End("stopped", null); return; }
             if (_stop.IsCancellationRequested) { End("stopped", null); return; }
@@ -142,7 +147,7 @@ internal sealed class RadioSource : IDisposable
                 _heard = _heardEver = true;
             }
             if (!_heard && !_stop.IsCancellationRequested)
-                throw new IOException(ffmpeg?.Error ?? "Stream enthält keinen lesbaren Ton");
+                throw new IOException(ffmpeg?.Error is { } why ? "Stream nicht lesbar: " + why : "Stream enthält keinen lesbaren Ton");
             if (ffmpeg?.Error is { } err && !_stop.IsCancellationRequested) throw new IOException(err);
             return resp.Content.Headers.ContentLength is { } len && icy.Position >= len;
         }

@@ -18,7 +18,8 @@ public sealed class Licensing
 "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEN0G1AG+bNnU/hk3TJUtJ21rDczOz\n" +
 "roijuUAcc1E0WC3FMsi1a9JQAVK9PwN//jwrkXaQ8YSGBNPr2M3vsOPVTw==\n-----END PUBLIC KEY-----";
 
-    public static string BaseUrl => ProductionUrl;
+    // MRP_LICENSE_URL points runs and tests at another server (a stand-in); tokens still need the built-in key.
+    public static string BaseUrl { get; } = Environment.GetEnvironmentVariable("MRP_LICENSE_URL") ?? ProductionUrl;
     static string PublicKeyPem => ProductionKey;
 
     public static string StoreDir { get; set; } =

@@ -346,7 +346,9 @@ internal static class ServerHost
         app.MapGet("/api/playlist/export", (Engine e, string id) =>
         {
             var full = e.FindPlaylistId(id);
-            if (full == null || e.ExportPlaylist(full) is not { } m) return Results.NotFound();
+            if (full == null) return Results.NotFound();
+            // ExportPlaylist returns null without a licence, reported like the backup's 403.
+            if (e.ExportPlaylist(full) is not { } m) return Results.Json(new { error = "licensed" }, statusCode: 403);
             return Results.File(System.Text.Encoding.UTF8.GetBytes(m.m3u), "audio/x-mpegurl", M3u.FileName(m.name) + ".m3u8");
         });
 
@@ -420,6 +422,9 @@ internal static class ServerHost
         // alongside.
         _ = Task.Run(async () => { engine.Rescan(); await engine.Discover(); });
         _ = Task.Run(engine.CheckLicense);
+        // Every store has loaded by now; on a first run the files accepted as plain text are
+        // written back encrypted.
+        if (SecureStore.FirstRun) engine.ResaveStores();
         engine.StartUpdateChecks();
         engine.StartAirPlayInputs();
         engine.StartAnnounce();

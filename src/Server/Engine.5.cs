@@ -68,6 +68,8 @@ internal sealed partial class Engine
     {
         Save();
         SaveSchedules();
+        List<PlaylistFile> lists; lock (_gate) lists = _userLists.ToList();
+        foreach (var l in lists) WriteList(l);
         SecureStore.RaiseResave();
     }
 

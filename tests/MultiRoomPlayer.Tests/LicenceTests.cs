@@ -204,14 +204,19 @@ public class LicenceTests
     {
         var config = RunningServer.NewDir();
         var settings = Path.Combine(config, "settings.json");
+        var list = Path.Combine(config, "playlists", "Liste.m3u8");
         File.WriteAllText(settings, "{\"Volume\":55}");
+        Directory.CreateDirectory(Path.GetDirectoryName(list)!);
+        File.WriteAllText(list, "#EXTM3U\nA/b.flac\n");
         await using (var first = await RunningServer.Start(config, background: true))
         {
             Assert.Equal(55, (await first.Get("/api/state")).GetProperty("volume").GetInt32());
             Assert.StartsWith("MRPENC1:", File.ReadAllText(settings));
+            Assert.StartsWith("MRPENC1:", File.ReadAllText(list));
         }
-        // The second run no longer accepts plain text; the encrypted file still holds the volume.
+        // The second run no longer accepts plain text; the encrypted files still hold volume and list.
         await using var second = await RunningServer.Start(config);
         Assert.Equal(55, (await second.Get("/api/state")).GetProperty("volume").GetInt32());
+        Assert.Equal(1, (await second.Get("/api/playlist?id=Liste")).GetProperty("missing").GetInt32());
     }
 }

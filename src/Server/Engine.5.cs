@@ -26,7 +26,7 @@ internal sealed partial class Engine
 
     public async Task<(bool ok, string message)> ActivateLicense(string key)
     {
-        var (ok, message) = await _lic.ActivateAsync(key ?? "");
+        var (ok, message) = await _lic.ActivateAsync(key);
         Log("Lizenz: " + message);
         return (ok, message);
     }

@@ -256,4 +256,22 @@ public class LibraryTests
         Assert.InRange(f.Position.TotalSeconds, 2.95, 3.05);
         Assert.InRange(Decode(f), 0.9, 1.15);
     }
+
+    [Fact]
+    public void AFileTheOwnDecoderDeclinesGoesToFfmpeg()
+    {
+        var dir = RunningServer.NewDir();
+        Tone(Path.Combine(dir, "wav.flac"), 2, 44100, ["-f", "wav"]);
+        using var f = AudioFiles.Open(Path.Combine(dir, "wav.flac"));
+        Assert.IsType<FfmpegFile>(f);
+        Assert.InRange(Decode(f), 1.95, 2.05);
+    }
+
+    [Fact]
+    public void AdtsDurationCountsTheFramesOfARawAacFile()
+    {
+        var file = Path.Combine(RunningServer.NewDir(), "roh.aac");
+        Tone(file, 5, 48000, ["-c:a", "aac"]);
+        Assert.InRange(AudioFiles.AdtsDuration(file).TotalSeconds, 4.95, 5.1);
+    }
 }

@@ -3,7 +3,7 @@
 // stations come from stations.json; their streams loop small local audio files (made with ffmpeg
 // when missing) at the station's bitrate, with ICY metadata. A station with "icy": true answers
 // with the old SHOUTcast status line "ICY 200 OK"; "playlist" puts a .pls or .m3u in front of the
-// stream; a station without "file" answers 404.
+// stream; "dropAfter" hangs up after that many seconds; a station without "file" answers 404.
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -28,7 +28,9 @@ public sealed class Station
     public bool Icy { get; set; }
     public string? Playlist { get; set; }
     public string[] Titles { get; set; } = [];
-    public int Clickcount;
+    /// <summary>Seconds after which the stream server hangs up on a listener (0: never), as a flaky station does.</summary>
+    public int DropAfter { get; set; }
+    public int Clickcount, Listeners;
 }
 
 public sealed class DirectoryServer : IAsyncDisposable
@@ -173,6 +175,7 @@ public sealed class DirectoryServer : IAsyncDisposable
                 await net.WriteAsync("HTTP/1.0 404 Not Found\r\nContent-Type: text/plain\r\n\r\nno such stream\n"u8.ToArray(), _stop.Token);
                 return;
             }
+            Interlocked.Increment(ref s.Listeners);
             var type = s.File.EndsWith(".aac") ? "audio/aac" : "audio/mpeg";
             var header = $"{(s.Icy ? "ICY 200 OK" : "HTTP/1.0 200 OK")}\r\nContent-Type: {type}\r\nicy-name: {s.Name}\r\n" +
                          $"icy-br: {s.Bitrate}\r\n{(wantsMeta ? $"icy-metaint: {MetaInt}\r\n" : "")}\r\n";
@@ -192,7 +195,7 @@ public sealed class DirectoryServer : IAsyncDisposable
         long sent = 0;
         int pos = 0, loop = 0, untilMeta = MetaInt;
         string? lastTitle = null;
-        while (!_stop.IsCancellationRequested)
+        while (!_stop.IsCancellationRequested && (s.DropAfter == 0 || clock.Elapsed.TotalSeconds < s.DropAfter))
         {
             var n = Math.Min(1024, audio.Length - pos);
             if (meta) n = Math.Min(n, untilMeta);

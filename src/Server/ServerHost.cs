@@ -80,12 +80,15 @@ internal static class ServerHost
         app.UseDefaultFiles();
         // index.html is never cached, hashed .js/.css chunks are cached for good,
         // everything else for an hour.
-        app.UseStaticFiles(new StaticFileOptions
+        // The same options serve the fallback below: routing picks the fallback endpoint for "/"
+        // before the default-files middleware runs, so the page itself comes from there.
+        var staticFiles = new StaticFileOptions
         {
             OnPrepareResponse = ctx => ctx.Context.Response.Headers.CacheControl =
                 ctx.File.Name == "index.html" ? "no-cache"
                 : (Regex.IsMatch(ctx.File.Name, @"-[A-Z0-9]{8,}\.(js|css)$") ? "public, max-age=31536000, immutable" : "public, max-age=3600"),
-        });
+        };
+        app.UseStaticFiles(staticFiles);
         // Optional authentication (off until a password is set): the page may always load so the
         // login screen can show, every /api, /hub and /mcp request needs a valid token.
         app.MapGet("/api/auth/status", (AccessGuard a, HttpContext ctx) => new { enabled = a.Enabled, authed = a.IsAllowed(ctx) });
@@ -98,6 +101,9 @@ internal static class ServerHost
                       : Results.Json(new { ok = false, reason }, statusCode: reason == "locked" ? 429 : 401);
         });
         app.MapPost("/api/auth/logout", (AccessGuard a, HttpContext ctx) => { a.Logout(ctx); return Results.Ok(); });
+        // Sets the password, or clears it when empty; behind the gate once a password is set.
+        app.MapPost("/api/auth/password", (AccessGuard a, HttpContext ctx, LoginInput input) =>
+        { a.SetPassword(ctx, input.Password); return Results.Ok(new { enabled = a.Enabled }); });
         // The gate runs after the static-file middleware, so page assets always load and only
         // /api, /hub and /mcp are checked; it must stay before the hub, socket and API mappings or
         // those would answer without a token.
@@ -406,7 +412,7 @@ internal static class ServerHost
         app.Lifetime.ApplicationStopping.Register(homekit.Dispose);
         // Registered last so any path not matched above, such as a client-side route, gets
         // index.html.
-        app.MapFallbackToFile("index.html");
+        app.MapFallbackToFile("index.html", staticFiles);
         return app;
     }
 

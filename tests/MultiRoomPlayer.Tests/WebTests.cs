@@ -116,24 +116,31 @@ public class WebTests
         Assert.Equal(["c", "a"], Favs(await again.Get("/api/state")));
     }
 
+    /// <summary>The update server's stand-in, where LicenceTests points MRP_LICENSE_URL for the whole run.</summary>
+    static async Task<Microsoft.AspNetCore.Builder.WebApplication> UpdateServer(string version)
+    {
+        var app = MultiRoomPlayer.Stubs.LicenseServer.Build("http://127.0.0.9:5099", version, Path.Combine(RunningServer.NewDir(), "f.jsonl"));
+        await app.StartAsync();
+        return app;
+    }
+
     [Fact]
     public async Task DismissUpdateHidesOnlyThatVersionsNotice()
     {
         var config = RunningServer.NewDir();
         await using (var s = await RunningServer.Start(config))
         {
-            // The update server cannot be reached here, so the answer it would give is set directly.
-            var latest = typeof(Engine).GetField("_latestVersion", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
-            latest.SetValue(s.Engine, "999.0");
-            await using var hub = await Hub.Connect(s.Http.BaseAddress!);
-            await hub.Invoke("DismissUpdate", "999.0");
-            var update = (await s.Get("/api/update"));
-            Assert.True(update.GetProperty("available").GetBoolean());
-            Assert.True(update.GetProperty("dismissed").GetBoolean());
-            latest.SetValue(s.Engine, "999.1");                          // a newer one shows again
-            Assert.False((await s.Get("/api/update")).GetProperty("dismissed").GetBoolean());
+            await using (var v1 = await UpdateServer("99.0.0"))
+                Assert.True((await (await s.Post("/api/update/check")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("available").GetBoolean());
+            await using (var hub = await Hub.Connect(s.Http.BaseAddress!))
+            {
+                await hub.Invoke("DismissUpdate", "99.0.0");
+                Assert.True((await hub.State(st => st.GetProperty("update").GetProperty("dismissed").GetBoolean())).GetProperty("update").GetProperty("available").GetBoolean());
+            }
+            await using (var v2 = await UpdateServer("99.1.0"))                  // a newer one shows again
+                Assert.False((await (await s.Post("/api/update/check")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("dismissed").GetBoolean());
         }
-        Assert.Contains("\"UpdateDismissed\": \"999.0\"", SecureStore.ReadText(Path.Combine(config, "settings.json")));
+        Assert.Contains("\"UpdateDismissed\": \"99.0.0\"", SecureStore.ReadText(Path.Combine(config, "settings.json")));
     }
 
     [Fact]

@@ -246,14 +246,19 @@ public class WebTests
         Assert.Equal(HttpStatusCode.OK, (await Send(again, HttpMethod.Post, "/api/auth/login", body: new { password = "geheim" })).StatusCode);
     }
 
-    [Fact]
-    public async Task HttpsAnswersWithACertificateInTheConfigFolder()
+    [Theory, InlineData(true), InlineData(false)]
+    public async Task HttpsAnswersWithACertificateInTheConfigFolder(bool pfx)
     {
         var config = RunningServer.NewDir();
         using var key = RSA.Create(2048);
         var req = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllBytes(Path.Combine(config, "https.pfx"), cert.Export(X509ContentType.Pfx));
+        if (pfx) File.WriteAllBytes(Path.Combine(config, "https.pfx"), cert.Export(X509ContentType.Pfx));
+        else
+        {
+            File.WriteAllText(Path.Combine(config, "https.crt"), cert.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(config, "https.key"), key.ExportPkcs8PrivateKeyPem());
+        }
 
         await using var s = await RunningServer.Start(config);
         var https = s.App.Urls.Single(u => u.StartsWith("https://"));

@@ -125,6 +125,7 @@ internal sealed class RadioSource : IDisposable
             if (!(type.Contains("mpegurl") || type.Contains("scpls") || !type.StartsWith("audio/") && ext is ".m3u" or ".m3u8" or ".pls"))
                 break;
             string text;
+            timer.CancelAfter(Stall);
             using (resp) text = resp.Content.ReadAsStringAsync(timer.Token).GetAwaiter().GetResult();
             if (text.Contains("#EXT-X-")) throw new IOException("HLS-Streams werden nicht unterstützt");
             url = hop < 3 && PlaylistEntry(text, url) is { } next ? next : throw new IOException("Senderliste ohne Stream-Adresse");

@@ -14,10 +14,12 @@ namespace MultiRoomPlayer.Server;
 [McpServerToolType]
 internal sealed class PlayerTools(Engine e)
 {
-    private const string ZoneArg = "Zone name or id; empty means the main zone.";
+    // The main zone has no name until it is renamed (lists show it as "Main"), so it is found by
+    // its id "main" or by leaving the zone out.
+    private const string ZoneArg = "Zone name or id; empty means the main zone (id main).";
 
     private Engine.Zone Zone(string? zone) => e.FindZone(zone)
-        ?? throw Unknown("zone", zone, e.Zones().Select(z => z.Name ?? "Main"));
+        ?? throw Unknown("zone", zone, e.Zones().Select(z => $"{z.Name ?? "Main"} (id {z.Id})"));
 
     private static McpException Unknown(string what, string? name, IEnumerable<string?> names)
         => new($"No {what} named '{name}'. Existing: {string.Join(", ", names)}");

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ModelContextProtocol.Client;
@@ -26,23 +27,31 @@ public class McpTests
     [Fact]
     public async Task ToolsAreListedAndPlayPauseAndVolumeReachTheNamedZone()
     {
-        await using var s = await RunningServer.Start();
+        var music = RunningServer.NewDir();
+        var ff = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.wav")]))!;
+        ff.WaitForExit();
+        using var speaker = SpeakerStandIn.Start("127.0.0.2", "Kueche");
+        await using var s = await RunningServer.Start(musicDir: music);
+        await s.Post("/api/rescan");
+        await s.WaitState(st => st.GetProperty("libraryCount").GetInt32() == 1 && !st.GetProperty("scanning").GetBoolean());
         var id = await NewZone(s, "Küche");
+        Assert.True((await s.Post($"/api/devices/add?host=127.0.0.2&zone={id}")).IsSuccessStatusCode);
+
         await using var c = await Connect(s);
         var tools = (await c.ListToolsAsync()).Select(t => t.Name).ToList();
         Assert.Contains("play", tools);
         Assert.Contains("add_schedule", tools);
-        Assert.DoesNotContain(tools, t => t.Contains("license") || t.Contains("backup") || t.Contains("homekit"));
+        Assert.DoesNotContain(tools, t => t.Contains("license") || t.Contains("backup") || t.Contains("homekit") || t.Contains("password"));
 
-        Assert.False((await Call(c, "set_volume", new { volume = 25, zone = "küche" })).Error);
+        Assert.False((await Call(c, "play", new { zone = "küche" })).Error);
+        await s.WaitState(st => ZoneIn(st, id).GetProperty("playing").GetBoolean());
+        await speaker.WaitAudio(1);
+        Assert.False((await Call(c, "set_volume", new { volume = 25, zone = "Küche" })).Error);
+        Assert.False((await Call(c, "pause", new { zone = "Küche" })).Error);
         var state = await s.Get("/api/state");
+        Assert.True(ZoneIn(state, id).GetProperty("paused").GetBoolean());
         Assert.Equal(25, ZoneIn(state, id).GetProperty("volume").GetInt32());
         Assert.Equal(40, ZoneIn(state, "main").GetProperty("volume").GetInt32());
-
-        var play = await Call(c, "play", new { zone = "Küche" });
-        Assert.False(play.Error);
-        Assert.StartsWith("Küche:", play.Text);
-        Assert.False((await Call(c, "pause", new { zone = "Küche" })).Error);
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public class EngineCoreTests
     }
 
     /// <summary>Answers GET /info on port 7000 of the address with a binary plist that names it.</summary>
-    static IDisposable InfoAnswerer(string address, string name)
+    internal static IDisposable InfoAnswerer(string address, string name)
     {
         var listener = new TcpListener(IPAddress.Parse(address), 7000);
         listener.Start();

@@ -1,0 +1,204 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using MultiRoomPlayer.Server;
+using MultiRoomPlayer.Stubs;
+using Xunit;
+
+namespace MultiRoomPlayer.Tests;
+
+/// <summary>The HomeKit bridge, driven by the controller stand-in (stubs/HomeController).</summary>
+public class HomeKitTests
+{
+    const int On = 9, Level = 10;
+
+    [Fact]
+    public async Task EnablingStartsTheBridgeAndShowsCodePortAndQrCodes()
+    {
+        int port = FreePort();
+        Environment.SetEnvironmentVariable("HOMEKIT_PORT", port.ToString());
+        await using var s = await RunningServer.Start();
+        Assert.False((await s.Get("/api/state")).GetProperty("homekit").GetProperty("running").GetBoolean());
+
+        Assert.True((await s.Post("/api/homekit?enabled=true")).IsSuccessStatusCode);
+        var hk = (await s.Get("/api/state")).GetProperty("homekit");
+        Assert.True(hk.GetProperty("running").GetBoolean());
+        Assert.Equal(port, hk.GetProperty("port").GetInt32());
+        Assert.Matches(@"^\d{3}-\d{2}-\d{3}$", hk.GetProperty("setupCode").GetString());
+        Assert.StartsWith("X-HM://", hk.GetProperty("setupUri").GetString());
+
+        foreach (var path in new[] { "/api/homekit/qr.svg", "/api/qr.svg?text=hallo" })
+        {
+            var answer = await s.Http.GetAsync(path);
+            Assert.Equal("image/svg+xml", answer.Content.Headers.ContentType?.MediaType);
+            Assert.Contains("<svg", await answer.Content.ReadAsStringAsync());
+        }
+        Assert.Equal(HttpStatusCode.BadRequest, (await s.Http.GetAsync("/api/qr.svg?text=")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AWrongSetupCodeIsRefusedAndTheRightOneStillPairs()
+    {
+        await using var s = await Enabled();
+        var (port, code) = Bridge(s);
+        using (var wrong = new HomeController("127.0.0.1", port))
+        {
+            Assert.False(wrong.PairSetup(code == "123-45-679" ? "123-45-670" : "123-45-679"));
+            Assert.Equal(2, wrong.LastError);
+        }
+        using var hc = new HomeController("127.0.0.1", port);
+        Assert.True(hc.PairSetup(code));
+        Assert.True((await s.Get("/api/state")).GetProperty("homekit").GetProperty("paired").GetBoolean());
+    }
+
+    [Fact]
+    public async Task APairedBridgeRefusesAnotherSetupAndUnverifiedRequests()
+    {
+        await using var s = await Enabled();
+        var (port, code) = Bridge(s);
+        using var hc = new HomeController("127.0.0.1", port);
+        Assert.True(hc.PairSetup(code));
+        // Before pair-verify nothing but pairing is answered.
+        Assert.Equal(470, hc.Request("GET", "/accessories").status);
+
+        using var other = new HomeController("127.0.0.1", port, accessoryKey: hc.AccessoryKey, accessoryId: hc.AccessoryId);
+        Assert.False(other.PairSetup(code));
+        Assert.Equal(6, other.LastError);
+        // A controller the bridge does not know cannot verify.
+        Assert.False(other.PairVerify());
+    }
+
+    [Fact]
+    public async Task TheControllerSwitchesThePlayerAndSetsItsLevel()
+    {
+        await using var s = await Enabled();
+        using var hc = Paired(s);
+        int player = Aid(hc, "MultiRoomPlayer");
+        Assert.Equal(204, hc.Write(player, Level, 65));
+        await Until(() => s.Engine.MasterVolume == 65);
+        Assert.Equal(65, hc.Read($"{player}.{Level}")[0].GetProperty("value").GetDouble());
+
+        // Nothing to play and no speaker: switching on reaches the engine, which says why it cannot.
+        Assert.Equal(204, hc.Write(player, On, true));
+        var state = await s.WaitState(st => st.GetProperty("status").GetString() == "Keine Titel in der Wiedergabeliste");
+        Assert.False(state.GetProperty("playing").GetBoolean());
+        Assert.Equal(0, hc.Read($"{player}.{On}")[0].GetProperty("value").GetInt32());
+    }
+
+    [Fact]
+    public async Task ASpeakersAccessorySelectsThatSpeaker()
+    {
+        using var speaker = EngineCoreTests.InfoAnswerer("127.0.0.2", "Küche Links");
+        await using var s = await Enabled();
+        Assert.True(await s.Engine.AddDevice("127.0.0.2", "weg"));
+        Assert.False(s.Engine.DeviceList().Single().Selected);
+        using var hc = Paired(s);
+        int aid = Aid(hc, "Küche Links");
+        Assert.Equal(204, hc.Write(aid, On, 1));
+        await Until(() => s.Engine.DeviceList().Single().Selected);
+        Assert.Equal(204, hc.Write(aid, Level, 30));
+        await Until(() => s.Engine.DeviceList().Single().Volume == 30);
+    }
+
+    [Fact]
+    public async Task AFavouriteTilePlaysItsStationAndTheNextTileSkips()
+    {
+        await using var s = await Enabled();
+        RadioStation a = new() { Uuid = "a-1", Name = "Sender Eins", Url = "http://127.0.0.1:9/eins" },
+            b = new() { Uuid = "b-2", Name = "Sender Zwei", Url = "http://127.0.0.1:9/zwei" };
+        s.Engine.SetFavorite(a, true);
+        s.Engine.SetFavorite(b, true);
+        using var hc = Paired(s);
+
+        Assert.Equal(204, hc.Write(Aid(hc, "Sender Eins"), On, true));
+        await s.WaitState(st => Station(st) == "a-1");
+        Assert.Equal(204, hc.Write(Aid(hc, "Next Track"), On, true));
+        await s.WaitState(st => Station(st) == "b-2");
+    }
+
+    static string? Station(JsonElement state) =>
+        state.GetProperty("radio") is { ValueKind: JsonValueKind.Object } r ? r.GetProperty("station").GetProperty("uuid").GetString() : null;
+
+    [Fact]
+    public async Task AChangeInTheEngineArrivesAsAnEvent()
+    {
+        await using var s = await Enabled();
+        using var hc = Paired(s);
+        int player = Aid(hc, "MultiRoomPlayer");
+        Assert.Equal(204, hc.Write(player, Level, events: true));
+        await Task.Delay(1000);
+        await s.Post("/api/volume?value=23");
+        var ev = hc.NextEvent(TimeSpan.FromSeconds(5));
+        Assert.NotNull(ev);
+        var row = ev.Value.EnumerateArray().Single();
+        Assert.Equal((player, Level, 23.0), (row.GetProperty("aid").GetInt32(), row.GetProperty("iid").GetInt32(), row.GetProperty("value").GetDouble()));
+    }
+
+    [Fact]
+    public async Task ResetRemovesThePairingsAndTheCodePairsAgain()
+    {
+        await using var s = await Enabled();
+        using var hc = Paired(s);
+        Assert.True((await s.Post("/api/homekit/reset")).IsSuccessStatusCode);
+        var hk = (await s.Get("/api/state")).GetProperty("homekit");
+        Assert.False(hk.GetProperty("paired").GetBoolean());
+        Assert.Equal(0, hk.GetProperty("pairings").GetInt32());
+        await Until(() => !hc.Connected);
+        using var again = Paired(s);
+        Assert.True(again.Connected);
+    }
+
+    // ---------------------------------------------------------------- helpers
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static async Task<RunningServer> Enabled()
+    {
+        Environment.SetEnvironmentVariable("HOMEKIT_PORT", FreePort().ToString());
+        var s = await RunningServer.Start();
+        await s.Post("/api/homekit?enabled=true");
+        return s;
+    }
+
+    static (int port, string code) Bridge(RunningServer s)
+    {
+        var hk = s.Engine.HomeKitState!();
+        var json = JsonSerializer.SerializeToElement(hk);
+        return (json.GetProperty("port").GetInt32(), json.GetProperty("setupCode").GetString()!);
+    }
+
+    static HomeController Paired(RunningServer s)
+    {
+        var (port, code) = Bridge(s);
+        var hc = new HomeController("127.0.0.1", port);
+        Assert.True(hc.PairSetup(code));
+        Assert.True(hc.PairVerify());
+        return hc;
+    }
+
+    /// <summary>The aid of the accessory with this name; the bridge rebuilds its list within a tick.</summary>
+    static int Aid(HomeController hc, string name)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(200))
+        {
+            foreach (var a in hc.Accessories().GetProperty("accessories").EnumerateArray())
+                if (a.GetProperty("services")[0].GetProperty("characteristics").EnumerateArray()
+                    .Any(c => c.GetProperty("type").GetString() == "23" && c.GetProperty("value").GetString() == name))
+                    return a.GetProperty("aid").GetInt32();
+            if (DateTime.UtcNow > end) throw new TimeoutException("no accessory " + name);
+        }
+    }
+
+    static async Task Until(Func<bool> condition)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(10); !condition(); await Task.Delay(100))
+            if (DateTime.UtcNow > end) throw new TimeoutException();
+    }
+}

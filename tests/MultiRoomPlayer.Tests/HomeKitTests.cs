@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
+using MultiRoomPlayer.AirPlay;
 using MultiRoomPlayer.Server;
 using MultiRoomPlayer.Stubs;
 using Xunit;
@@ -146,6 +148,48 @@ public class HomeKitTests
         await Until(() => !hc.Connected);
         using var again = Paired(s);
         Assert.True(again.Connected);
+    }
+
+    [Fact]
+    public async Task ThePairingOutlivesARestart()
+    {
+        var config = RunningServer.NewDir();
+        Environment.SetEnvironmentVariable("HOMEKIT_PORT", FreePort().ToString());
+        HomeController first;
+        int player;
+        await using (var s = await RunningServer.Start(config))
+        {
+            await s.Post("/api/homekit?enabled=true");
+            first = Paired(s);
+            player = Aid(first, "MultiRoomPlayer");
+        }
+        first.Dispose();
+        await using (var s = await RunningServer.Start(config))
+        {
+            // Enabled stays on, so the bridge starts with the server and knows the controller.
+            Assert.True((await s.Get("/api/state")).GetProperty("homekit").GetProperty("paired").GetBoolean());
+            using var again = new HomeController("127.0.0.1", Bridge(s).port, first.Id, first.SecretKey, first.AccessoryKey, first.AccessoryId);
+            Assert.True(again.PairVerify());
+            Assert.Equal(player, Aid(again, "MultiRoomPlayer"));
+        }
+    }
+
+    [Fact]
+    public async Task AnAddedGuestCannotManagePairingsAndTheLastAdminLeavingUnpairsAll()
+    {
+        await using var s = await Enabled();
+        using var admin = Paired(s);
+        var port = Bridge(s).port;
+        using var guest = new HomeController("127.0.0.1", port, accessoryKey: admin.AccessoryKey, accessoryId: admin.AccessoryId);
+        Assert.Equal(200, admin.Request("POST", "/pairings", Tlv8.Encode((0, [3]), (1, Encoding.UTF8.GetBytes(guest.Id)),
+            (3, HapCrypto.PublicKey(guest.SecretKey)), (0x0B, [0]))).status);
+        Assert.True(guest.PairVerify());
+        var refused = Tlv8.Decode(guest.Request("POST", "/pairings", Tlv8.Encode((0, [5]))).body);
+        Assert.Equal(2, refused[7][0]);
+
+        Assert.Equal(200, admin.Request("POST", "/pairings", Tlv8.Encode((0, [4]), (1, Encoding.UTF8.GetBytes(admin.Id)))).status);
+        await Until(() => !admin.Connected && !guest.Connected);
+        Assert.Equal(0, (await s.Get("/api/state")).GetProperty("homekit").GetProperty("pairings").GetInt32());
     }
 
     // ---------------------------------------------------------------- helpers

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -71,20 +72,28 @@ public class HomeKitTests
     }
 
     [Fact]
-    public async Task TheControllerSwitchesThePlayerAndSetsItsLevel()
+    public async Task TheControllerSwitchesThePlayerOnAndOffAndSetsItsLevel()
     {
-        await using var s = await Enabled();
+        var music = RunningServer.NewDir();
+        var ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.flac")]);
+        ffmpeg.WaitForExit();
+        using var speaker = SpeakerStandIn.Start("127.0.0.3");
+        await using var s = await Enabled(music);
+        await s.Post("/api/rescan");
+        await s.WaitState(st => st.GetProperty("libraryCount").GetInt32() == 1 && !st.GetProperty("scanning").GetBoolean());
+        Assert.True(await s.Engine.AddDevice("127.0.0.3"));
         using var hc = Paired(s);
         int player = Aid(hc, "MultiRoomPlayer");
         Assert.Equal(204, hc.Write(player, Level, 65));
         await Until(() => s.Engine.MasterVolume == 65);
         Assert.Equal(65, hc.Read($"{player}.{Level}")[0].GetProperty("value").GetDouble());
 
-        // Nothing to play and no speaker: switching on reaches the engine, which says why it cannot.
         Assert.Equal(204, hc.Write(player, On, true));
-        var state = await s.WaitState(st => st.GetProperty("status").GetString() == "Keine Titel in der Wiedergabeliste");
-        Assert.False(state.GetProperty("playing").GetBoolean());
-        Assert.Equal(0, hc.Read($"{player}.{On}")[0].GetProperty("value").GetInt32());
+        await Until(() => s.Engine.IsPlaying);
+        await speaker.WaitAudio(0.5);
+        Assert.Equal(1, hc.Read($"{player}.{On}")[0].GetProperty("value").GetInt32());
+        Assert.Equal(204, hc.Write(player, On, false));
+        await s.WaitState(st => !st.GetProperty("playing").GetBoolean() && st.GetProperty("paused").GetBoolean());
     }
 
     [Fact]
@@ -203,10 +212,10 @@ public class HomeKitTests
         return port;
     }
 
-    static async Task<RunningServer> Enabled()
+    static async Task<RunningServer> Enabled(string? music = null)
     {
         Environment.SetEnvironmentVariable("HOMEKIT_PORT", FreePort().ToString());
-        var s = await RunningServer.Start();
+        var s = await RunningServer.Start(musicDir: music);
         await s.Post("/api/homekit?enabled=true");
         return s;
     }

@@ -75,8 +75,8 @@ public class HomeKitTests
     public async Task TheControllerSwitchesThePlayerOnAndOffAndSetsItsLevel()
     {
         var music = RunningServer.NewDir();
-        var ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.flac")]);
-        ffmpeg.WaitForExit();
+        using (var ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.flac")]))
+            ffmpeg.WaitForExit();
         using var speaker = SpeakerStandIn.Start("127.0.0.3");
         await using var s = await Enabled(music);
         await s.Post("/api/rescan");

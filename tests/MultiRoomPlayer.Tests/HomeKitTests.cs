@@ -44,11 +44,10 @@ public class HomeKitTests
     {
         await using var s = await Enabled();
         var (port, code) = Bridge(s);
-        using (var wrong = new HomeController("127.0.0.1", port))
-        {
-            Assert.False(wrong.PairSetup(code == "123-45-679" ? "123-45-670" : "123-45-679"));
-            Assert.Equal(2, wrong.LastError);
-        }
+        // The refused connection stays open: a wrong code must free the setup for the next one.
+        using var wrong = new HomeController("127.0.0.1", port);
+        Assert.False(wrong.PairSetup(code == "123-45-679" ? "123-45-670" : "123-45-679"));
+        Assert.Equal(2, wrong.LastError);
         using var hc = new HomeController("127.0.0.1", port);
         Assert.True(hc.PairSetup(code));
         Assert.True((await s.Get("/api/state")).GetProperty("homekit").GetProperty("paired").GetBoolean());

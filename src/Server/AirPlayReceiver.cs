@@ -113,10 +113,12 @@ internal sealed class AirPlayReceiver : IDisposable
     /// <summary>Eine Verbindung: Anfragen lesen und beantworten, bis der Sender geht.</summary>
     private void Serve(TcpClient tcp)
     {
-        using var c = new Connection(tcp);
-        var s = new Session(this, c, ((IPEndPoint)tcp.Client.RemoteEndPoint!).Address.MapToIPv4());
+        Session? s = null;
         try
         {
+            // Auch ein Empfänger, der zwischen Accept und hier abgebaut wurde, endet nur hier.
+            using var c = new Connection(tcp);
+            s = new Session(this, c, ((IPEndPoint)tcp.Client.RemoteEndPoint!).Address.MapToIPv4());
             while (!_closed && c.Read() is { } r)
                 s.Handle(r);
         }
@@ -127,7 +129,7 @@ internal sealed class AirPlayReceiver : IDisposable
         }
         finally
         {
-            s.Dispose();
+            s?.Dispose();
             lock (_clients) _clients.Remove(tcp);
         }
     }
@@ -211,6 +213,11 @@ internal sealed class AirPlayReceiver : IDisposable
                         ["Transport"] = $"RTP/AVP/UDP;unicast;mode=record;server_port={Port(_data!)};control_port={Port(_control!)};timing_port={Port(_control!)}",
                         ["Session"] = "1",
                     });
+                    break;
+                case ("RECORD", _) when _sink != null:
+                    // Ein weiteres RECORD derselben Sitzung spielt weiter: neu öffnen beendete den
+                    // eigenen Eingang und damit diese Verbindung.
+                    Reply(200, "OK", headers: new() { ["Audio-Latency"] = "11025" });
                     break;
                 case ("RECORD", _):
                     lock (_lock)
@@ -321,9 +328,23 @@ internal sealed class AirPlayReceiver : IDisposable
         /// <summary>RTP mit ALAC: AirPlay 2 verschlüsselt (ChaCha20-Poly1305 mit shk, Zähler am Ende), AirPlay 1 im Klartext.</summary>
         private void Receive(UdpClient udp)
         {
-            var decoder = new AlacDecoder(_fmtp);
-            var pcm = new byte[decoder.FrameLength * 4];
-            using var cipher = _shk != null ? new ChaCha20Poly1305(_shk) : null;
+            AlacDecoder decoder;
+            byte[] pcm;
+            ChaCha20Poly1305? aead;
+            try
+            {
+                decoder = new AlacDecoder(_fmtp);
+                pcm = new byte[checked(decoder.FrameLength * 4)];
+                aead = _shk != null ? new ChaCha20Poly1305(_shk) : null;
+            }
+            catch (Exception e)
+            {
+                // Ein Format (a=fmtp) oder Schlüssel (shk), mit dem nichts geht, beendet die Sitzung, nicht den Server.
+                r._log($"AirPlay-Empfänger {r.Name}: {e.Message}");
+                c.Close();
+                return;
+            }
+            using var cipher = aead;
             var from = new IPEndPoint(IPAddress.Any, 0);
             ushort? last = null;
             while (true)

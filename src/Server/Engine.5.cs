@@ -49,7 +49,7 @@ internal sealed partial class Engine
     {
         if (!_lic.IsLicensed) return "licensed";
         Dictionary<string, string>? files;
-        try { files = JsonDocument.Parse(json).RootElement.GetProperty("files").Deserialize<Dictionary<string, string>>(); }
+        try { using var doc = JsonDocument.Parse(json); files = doc.RootElement.GetProperty("files").Deserialize<Dictionary<string, string>>(); }
         catch { return "Keine gültige Sicherung"; }
         // Only the files a backup holds are written, never another path named in the upload.
         var known = files?.Where(f => BackupFiles.Contains(f.Key)).ToList() ?? [];

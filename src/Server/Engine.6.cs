@@ -113,8 +113,13 @@ internal sealed partial class Engine
                 // AirPlay 2, sonst 5000 (AirPlay 1); belegt oder weitere Zonen: ein freier.
                 int port = zone == Main ? (_airplay2Input ? 7000 : 5000) : 0;
                 AirPlayReceiver r;
-                try { r = NewReceiver(zone, name, addresses, port); }
-                catch (SocketException) when (port != 0) { r = NewReceiver(zone, name, addresses, 0); }
+                try
+                {
+                    try { r = NewReceiver(zone, name, addresses, port); }
+                    catch (SocketException) when (port != 0) { r = NewReceiver(zone, name, addresses, 0); }
+                }
+                // Läuft im Timer: eine Ausnahme beendete den Prozess. Die Zone kommt beim nächsten Abgleich dran.
+                catch (Exception e) { Log($"AirPlay-Empfänger {name}: {e.Message}"); continue; }
                 _receivers[id] = r;
                 if (_announce) Announce(r);
                 Log($"AirPlay-Empfänger {name}: Port {r.Port}" + (r.AirPlay2 ? " (AirPlay 1 und 2)" : ""));
@@ -132,9 +137,10 @@ internal sealed partial class Engine
                 return null;
             }
             var source = new PushPcmSource(AirPlayLatency.NormalSamples, 44100);
-            // Endet der Eingang in der Zone (Stopp, anderer Titel), erfährt es der Sender.
-            source.Closed += sender.Stop;
             if (!zone.PlayInput(source, sender.Name)) { source.Dispose(); return null; }
+            // Endet der Eingang in der Zone (Stopp, anderer Titel), erfährt es der Sender; erst
+            // jetzt, sonst schlösse ein abgelehnter Eingang die Verbindung vor der Antwort 453.
+            source.Closed += sender.Stop;
             return new ZoneSink(zone, source);
         }, Log);
 
@@ -143,7 +149,7 @@ internal sealed partial class Engine
     {
         public void Write(ReadOnlySpan<byte> pcm) => source.Write(pcm);
         public void Title(string? title, string? artist) =>
-            zone.SetInputTitle(artist is null ? title : $"{artist} – {title}");
+            zone.SetInputTitle(string.IsNullOrEmpty(artist) ? title : string.IsNullOrEmpty(title) ? artist : $"{artist} – {title}");
         public void Cover(byte[] data, string mime) => zone.SetInputCover(data, mime);
         public void End() => source.Complete();
     }

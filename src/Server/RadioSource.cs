@@ -150,7 +150,8 @@ internal sealed class RadioSource : IDisposable
             if (!_heard && !_stop.IsCancellationRequested)
                 throw new IOException(ffmpeg?.Error is { } why ? "Stream nicht lesbar: " + why : "Stream enthält keinen lesbaren Ton");
             if (ffmpeg?.Error is { } err && !_stop.IsCancellationRequested) throw new IOException(err);
-            return resp.Content.Headers.ContentLength is { } len && icy.Position >= len;
+            // Content-Length counts the ICY metadata blocks too.
+            return resp.Content.Headers.ContentLength is { } len && icy.Raw >= len;
         }
     }
 
@@ -221,6 +222,9 @@ internal sealed class RadioSource : IDisposable
         int _left = metaint;
         long _pos;
 
+        /// <summary>All bytes read from the response, metadata included.</summary>
+        public long Raw { get; private set; }
+
         public override int Read(byte[] buffer, int offset, int count)
         {
             if (count == 0) return 0;
@@ -237,7 +241,7 @@ internal sealed class RadioSource : IDisposable
         int Inner(byte[] buffer, int offset, int count)
         {
             timer.CancelAfter(Stall);
-            try { return inner.ReadAsync(buffer.AsMemory(offset, count), timer.Token).AsTask().GetAwaiter().GetResult(); }
+            try { var n = inner.ReadAsync(buffer.AsMemory(offset, count), timer.Token).AsTask().GetAwaiter().GetResult(); Raw += n; return n; }
             catch (OperationCanceledException) { throw new IOException("Sender sendet nichts mehr"); }
             // The timer runs only while a read waits: a full buffer that holds the decoder back is no stall.
             finally { timer.CancelAfter(Timeout.InfiniteTimeSpan); }

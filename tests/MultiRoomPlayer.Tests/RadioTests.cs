@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using MultiRoomPlayer.Server;
 using RadioDirectory;
@@ -141,5 +143,42 @@ public class RadioTests
             await s.Post("/api/" + step);
             await WaitRadio(s, r => Playing(r, uuid));
         }
+    }
+
+    [Fact]
+    public async Task AFileWithLengthAndIcyMetadataEndsAfterOnePlay()
+    {
+        var (dir, box, s) = await StartWithSpeaker();
+        await using var _ = dir; using var __ = box; await using var ___ = s;
+        var mp3 = Path.Combine(Path.GetTempPath(), $"icy-{Guid.NewGuid():N}.mp3");
+        using (var ff = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-c:a", "libmp3lame", "-b:a", "128k", "-id3v2_version", "0", "-write_xing", "0", mp3]))
+            ff.WaitForExit();
+        var audio = File.ReadAllBytes(mp3);
+        File.Delete(mp3);
+        // Content-Length counts the audio and the (empty) metadata block after every 8192 bytes.
+        var body = audio.Chunk(8192).SelectMany(c => c.Length == 8192 ? [.. c, (byte)0] : c).ToArray();
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.6"), 0);
+        listener.Start();
+        var connections = 0;
+        var serving = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var c = await listener.AcceptTcpClientAsync();
+                Interlocked.Increment(ref connections);
+                var net = c.GetStream();
+                var buf = new byte[4096];
+                await net.ReadAsync(buf);
+                await net.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.0 200 OK\r\nContent-Type: audio/mpeg\r\nicy-metaint: 8192\r\nContent-Length: {body.Length}\r\n\r\n"));
+                await net.WriteAsync(body);
+            }
+        });
+        using var ____ = listener;
+        s.Engine.SetFavorite(new RadioStation { Uuid = "datei", Name = "Datei", Url = $"http://{listener.LocalEndpoint}/ton.mp3" }, true);
+        await s.Post("/api/radio/play?uuid=datei");
+        await box.WaitAudio(1);
+        // Read to its end, the file is done: no second connection plays it again.
+        await Task.Delay(4000);
+        Assert.Equal(1, connections);
     }
 }

@@ -37,8 +37,8 @@ internal static class AppCaptureTest
             for (int tick = 1; tick <= seconds * 10 && !source.TargetExited; tick++)
             {
                 Thread.Sleep(100);
-                source.Read(buffer);
-                for (int i = 0; i < buffer.Length; i += 2)
+                int read = source.Read(buffer);
+                for (int i = 0; i < read; i += 2)
                     peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buffer, i)));
                 if (tick % 10 != 0) continue;
                 Console.WriteLine($"{tick / 10,3} s: {source.CapturedFrames} Frames, {source.Underruns} Aussetzer, Pegel {peak * 100 / 32768} %");

@@ -15,6 +15,8 @@ internal sealed class ShellWindow : Window
     private readonly Forms.NotifyIcon _tray;
     // Held here so the taskbar buttons and media keys live as long as the window.
     private readonly MediaControls _media;
+    // The zone the page shows, as it last posted it; null until the page has loaded.
+    private string? _zone;
     private bool _quitting;
 
     public ShellWindow(Engine engine, string url, bool minimized)
@@ -33,9 +35,10 @@ internal sealed class ShellWindow : Window
             },
             Source = new Uri(url),
         };
-        // The page tells nobody which zone it shows, so the buttons and media keys act on the
-        // main zone.
-        _media = new MediaControls(engine, this, () => engine.Main.Id);
+        // The page posts the id of the zone it shows (at load and on each change), so the buttons
+        // and media keys act on that zone; until then on the main zone.
+        ((WebView2)Content).WebMessageReceived += (_, e) => _zone = e.TryGetWebMessageAsString();
+        _media = new MediaControls(engine, this, () => _zone ?? engine.Main.Id);
 
         bool de = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "de";
         var menu = new Forms.ContextMenuStrip();

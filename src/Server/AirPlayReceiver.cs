@@ -222,7 +222,6 @@ internal sealed class AirPlayReceiver : IDisposable
                 case ("RECORD", _):
                     lock (_lock)
                     {
-                        _sink?.End();
                         var who = new AirPlaySender(_sender, _shk != null ? "AirPlay 2" : "AirPlay 1", c.Close);
                         _sink = r._open(who);
                         if (_sink != null) r.Playing = who;

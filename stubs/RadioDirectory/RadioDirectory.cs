@@ -137,7 +137,8 @@ public sealed class DirectoryServer : IAsyncDisposable
         if (System.IO.File.Exists(path)) return;
         // Without ID3 and Xing headers the file can be looped as one endless stream.
         var codec = Path.GetExtension(file) == ".aac" ? "-c:a aac -b:a 96k -f adts" : "-c:a libmp3lame -b:a 128k -id3v2_version 0 -write_xing 0 -f mp3";
-        var tmp = path + ".tmp";
+        // Its own temporary name: runs side by side may share the folder.
+        var tmp = $"{path}.{Guid.NewGuid():n}.tmp";
         using var p = Process.Start("ffmpeg", $"-y -loglevel error -f lavfi -i sine=frequency=440:duration=3 -ac 2 -ar 44100 {codec} \"{tmp}\"");
         p.WaitForExit();
         if (p.ExitCode != 0) throw new IOException("ffmpeg failed for " + file);

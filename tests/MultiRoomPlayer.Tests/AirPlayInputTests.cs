@@ -45,7 +45,10 @@ public class AirPlayInputTests
         var main = info.GetProperty("receivers").EnumerateArray().Single(r => r.GetProperty("zone").GetString() == "main");
         Assert.Equal((5000, false), (main.GetProperty("port").GetInt32(), main.GetProperty("airplay2").GetBoolean()));
 
-        // No AirPlay 2 at the address: the sender falls back to AirPlay 1 on port 5000.
+        // A search the zone's own receiver answers drops a port an earlier AirPlay-1 speaker on this
+        // address left behind; with no AirPlay 2 there the sender falls back to AirPlay 1 on port 5000.
+        await AirPlayDiscovery.FindAsync(TimeSpan.FromSeconds(1.5));
+        Assert.Null(AirPlayDiscovery.LegacyPort("10.77.0.1"));
         var sending = Send("10.77.0.1", 660, 3);
         var state = await s.WaitState(st => Input(st).ValueKind == JsonValueKind.Object && Input(st).GetProperty("input").GetBoolean());
         Assert.StartsWith("AirPlay", Input(state).GetProperty("appName").GetString());
@@ -88,7 +91,8 @@ public class AirPlayInputTests
     public async Task AZoneWithoutSpeakersRefusesTheSenderAndTheOwnReceiversAreNoSpeakers()
     {
         await using var s = await RunningServer.Start(background: true);
-        await Task.Delay(500);
+        var info = await s.Get("/api/input/airplay");
+        Assert.True(info.GetProperty("announced").GetBoolean() && info.GetProperty("receivers").GetArrayLength() == 1);
         Assert.Empty(await AirPlayDiscovery.FindAsync(TimeSpan.FromSeconds(1.5)));
         var e = await Assert.ThrowsAsync<IOException>(() => Send("10.77.0.1", 440, 1));
         Assert.Contains("RECORD", e.Message);

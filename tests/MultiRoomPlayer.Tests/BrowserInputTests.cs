@@ -31,10 +31,15 @@ public class BrowserInputTests
     static async Task<(RunningServer, SpeakerStandIn)> ZoneWithSpeaker()
     {
         var speaker = SpeakerStandIn.Start("127.0.0.2", "Kueche");
-        var s = await RunningServer.Start();
-        var id = (await (await s.Post("/api/zones/create?name=Küche")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
-        Assert.True((await s.Post($"/api/devices/add?host=127.0.0.2&zone={id}")).IsSuccessStatusCode);
-        return (s, speaker);
+        RunningServer? s = null;
+        try
+        {
+            s = await RunningServer.Start();
+            var id = (await (await s.Post("/api/zones/create?name=Küche")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+            Assert.True((await s.Post($"/api/devices/add?host=127.0.0.2&zone={id}")).IsSuccessStatusCode);
+            return (s, speaker);
+        }
+        catch { if (s != null) await s.DisposeAsync(); speaker.Dispose(); throw; }
     }
 
     static JsonElement Kitchen(JsonElement state) => state.GetProperty("zones")[1];

@@ -9,8 +9,11 @@ using Xunit;
 namespace MultiRoomPlayer.Tests;
 
 /// <summary>The server's start and the engine's core: state, zones, schedules, sleep timer, saved settings.</summary>
-public class EngineCoreTests
+public class EngineCoreTests : IDisposable
 {
+    // Equalizer curves are static per address: none may reach the next test.
+    public void Dispose() => Equalizer.Set("127.0.0.2", null);
+
     [Fact]
     public async Task FreshConfigFolderStartsAndAnswersState()
     {
@@ -90,6 +93,8 @@ public class EngineCoreTests
             await s.Post("/api/devices/eq?host=127.0.0.2&eq=1,2,3,4,5,6,7,8,9,10");
             await s.Post("/api/schedules", new { time = "06:30", action = "queue", zone = zoneId });
         }
+        // The curve outlives the server: cleared, only the load can bring it back.
+        Equalizer.Set("127.0.0.2", null);
         await using (var s = await RunningServer.Start(config))
         {
             var state = await s.Get("/api/state");

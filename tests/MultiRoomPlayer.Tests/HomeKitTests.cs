@@ -11,9 +11,12 @@ using Xunit;
 namespace MultiRoomPlayer.Tests;
 
 /// <summary>The HomeKit bridge, driven by the controller stand-in (stubs/HomeController).</summary>
-public class HomeKitTests
+public class HomeKitTests : IDisposable
 {
     const int On = 9, Level = 10;
+    // The bridge's port comes from HOMEKIT_PORT; after each test it is what it was before.
+    readonly string? _port = Environment.GetEnvironmentVariable("HOMEKIT_PORT");
+    public void Dispose() => Environment.SetEnvironmentVariable("HOMEKIT_PORT", _port);
 
     [Fact]
     public async Task EnablingStartsTheBridgeAndShowsCodePortAndQrCodes()
@@ -136,12 +139,18 @@ public class HomeKitTests
         using var hc = Paired(s);
         int player = Aid(hc, "MultiRoomPlayer");
         Assert.Equal(204, hc.Write(player, Level, events: true));
-        await Task.Delay(1000);
-        await s.Post("/api/volume?value=23");
-        var ev = hc.NextEvent(TimeSpan.FromSeconds(5));
+        // The bridge reports changes against its last poll; one before its first poll after the
+        // subscription is its starting point, so the level changes again until an event comes.
+        JsonElement? ev = null;
+        int level = 22;
+        while (ev == null && ++level < 30)
+        {
+            await s.Post($"/api/volume?value={level}");
+            ev = hc.NextEvent(TimeSpan.FromSeconds(2));
+        }
         Assert.NotNull(ev);
         var row = ev.Value.EnumerateArray().Single();
-        Assert.Equal((player, Level, 23.0), (row.GetProperty("aid").GetInt32(), row.GetProperty("iid").GetInt32(), row.GetProperty("value").GetDouble()));
+        Assert.Equal((player, Level, (double)level), (row.GetProperty("aid").GetInt32(), row.GetProperty("iid").GetInt32(), row.GetProperty("value").GetDouble()));
     }
 
     [Fact]

@@ -24,10 +24,16 @@ public class LicenceTests
     {
         public WebApplication App = null!;
         public string Feedback = Path.Combine(RunningServer.NewDir(), "feedback.jsonl");
+        public readonly TaskCompletionSource TrialRefused = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public static async Task<StandIn> Start(string version = "99.0.0")
         {
             var s = new StandIn();
             s.App = LicenseServer.Build(Url, version, s.Feedback);
+            s.App.Use(async (ctx, next) =>
+            {
+                await next();
+                if (ctx.Request.Path == "/api/trial" && ctx.Response.StatusCode == 403) s.TrialRefused.TrySetResult();
+            });
             await s.App.StartAsync();
             return s;
         }
@@ -49,7 +55,8 @@ public class LicenceTests
     {
         await using var stand = await StandIn.Start();
         await using var s = await RunningServer.Start(background: true);
-        await Task.Delay(500);       // the trial sync runs in the background and is refused
+        // The trial sync runs in the background and is refused.
+        await stand.TrialRefused.Task.WaitAsync(TimeSpan.FromSeconds(20));
         var lic = (await s.Get("/api/state")).GetProperty("license");
         Assert.Equal("Trial", lic.GetProperty("state").GetString());
         Assert.Equal(3, lic.GetProperty("trialDaysLeft").GetInt32());

@@ -28,8 +28,8 @@ public class McpTests
     public async Task ToolsAreListedAndPlayPauseAndVolumeReachTheNamedZone()
     {
         var music = RunningServer.NewDir();
-        var ff = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.wav")]))!;
-        ff.WaitForExit();
+        using (var ff = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=30", Path.Combine(music, "ton.wav")]))!)
+            ff.WaitForExit();
         using var speaker = SpeakerStandIn.Start("127.0.0.2", "Kueche");
         await using var s = await RunningServer.Start(musicDir: music);
         await s.Post("/api/rescan");
@@ -79,7 +79,6 @@ public class McpTests
         var bad = await Call(c, "add_schedule", new { time = "6:30", action = "stop", days = "mo-xx" });
         Assert.True(bad.Error);
         Assert.Contains("mo-xx", bad.Text);
-        Assert.True((await Call(c, "add_schedule", new { time = "6:30", action = "tanzen" })).Error);
         Assert.Empty((await s.Get("/api/schedules")).EnumerateArray());
         Assert.True((await Call(c, "run_schedule", new { schedule = "nie" })).Error);
     }

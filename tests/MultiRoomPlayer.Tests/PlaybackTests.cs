@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using MultiRoomPlayer.AirPlay;
 using Xunit;
 
 namespace MultiRoomPlayer.Tests;
@@ -10,8 +11,11 @@ namespace MultiRoomPlayer.Tests;
 /// Playing the library on AirPlay speakers (issue 4): the speaker stand-in (stubs/Speaker) on its
 /// own loopback address receives what the zones send; its WAV is checked for the track's tone.
 /// </summary>
-public class PlaybackTests
+public class PlaybackTests : IDisposable
 {
+    // Equalizer curves are static per address: none may reach the next test.
+    public void Dispose() { Equalizer.Set("127.0.0.2", null); Equalizer.Set("10.77.0.1", null); }
+
     /// <summary>A server whose library holds one sine track per frequency (titles are the frequencies).</summary>
     internal static async Task<(RunningServer Server, Dictionary<int, int> Ids)> Library(double seconds, params int[] freqs)
     {
@@ -87,7 +91,7 @@ public class PlaybackTests
         var (s, ids) = await Library(3, 440);
         await using var _ = s;
         await Ok(s, "/api/devices/discover");
-        Assert.Equal(5100, MultiRoomPlayer.AirPlay.AirPlayDiscovery.LegacyPort("10.77.0.1"));
+        Assert.Equal(5100, AirPlayDiscovery.LegacyPort("10.77.0.1"));
         await Ok(s, "/api/devices/set?host=10.77.0.1&selected=true");
         await Ok(s, $"/api/play?id={ids[440]}");
         var audio = await speaker.WaitAudio(1.5);
@@ -149,7 +153,7 @@ public class PlaybackTests
     {
         using var a = SpeakerStandIn.Start("127.0.0.2");
         using var b = SpeakerStandIn.Start("127.0.0.3");
-        var dead = SpeakerStandIn.Start("127.0.0.4");
+        using var dead = SpeakerStandIn.Start("127.0.0.4");
         var (s, ids) = await Library(3, 660);
         await using var _ = s;
         foreach (var h in (string[])["127.0.0.2", "127.0.0.3", "127.0.0.4"]) await Ok(s, $"/api/devices/add?host={h}");
@@ -273,7 +277,7 @@ public class PlaybackTests
         double before = Power(flat, flat.Length / 2 - 8820, 440), after = Power(cut, cut.Length / 2 - 8820, 440);
         Assert.True(after < before / 10, $"{before} -> {after}");
         await Ok(s, "/api/devices/eq?host=127.0.0.2");   // the curve lives per address, beyond this server
-        Assert.Null(MultiRoomPlayer.AirPlay.Equalizer.For("127.0.0.2"));
+        Assert.Null(Equalizer.For("127.0.0.2"));
     }
 
     [Fact]
@@ -307,8 +311,10 @@ public class PlaybackTests
         await Ok(s, $"/api/play?id={ids[440]}");
         await b.WaitAudio(1);
         await Ok(s, $"/api/devices/set?host=127.0.0.3&selected=true&zone={zone}");
-        await Task.Delay(500);
+        // b stops once what it still had in flight is written: its size holds for a second.
         long moved = b.Samples().Length;
+        for (var (still, end) = (DateTime.UtcNow, DateTime.UtcNow.AddSeconds(20)); DateTime.UtcNow - still < TimeSpan.FromSeconds(1) && DateTime.UtcNow < end; await Task.Delay(100))
+            if (b.Samples().Length is var n && n != moved) (moved, still) = (n, DateTime.UtcNow);
         var before = a.Samples().Length;
         await a.WaitAudio(before / 88200.0 + 1);
         Assert.Equal(moved, b.Samples().Length);

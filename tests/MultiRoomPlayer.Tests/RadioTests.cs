@@ -18,10 +18,10 @@ public class RadioTests
     {
         var dir = await DirectoryServer.Start("127.0.0.5");
         Environment.SetEnvironmentVariable("MRP_RADIO_DIRECTORY", dir.BaseUrl);
-        var s = await RunningServer.Start();
+        try { return (dir, await RunningServer.Start()); }
+        catch { await dir.DisposeAsync(); throw; }
         // The engine reads it once at its start; later servers get the default again.
-        Environment.SetEnvironmentVariable("MRP_RADIO_DIRECTORY", null);
-        return (dir, s);
+        finally { Environment.SetEnvironmentVariable("MRP_RADIO_DIRECTORY", null); }
     }
 
     static async Task<List<string?>> Names(RunningServer s, string query)
@@ -61,9 +61,14 @@ public class RadioTests
     static async Task<(DirectoryServer Dir, SpeakerStandIn Box, RunningServer Server)> StartWithSpeaker()
     {
         var (dir, s) = await Start();
-        var box = SpeakerStandIn.Start("127.0.0.2");
-        Assert.True((await s.Post("/api/devices/add?host=127.0.0.2")).IsSuccessStatusCode);
-        return (dir, box, s);
+        SpeakerStandIn? box = null;
+        try
+        {
+            box = SpeakerStandIn.Start("127.0.0.2");
+            Assert.True((await s.Post("/api/devices/add?host=127.0.0.2")).IsSuccessStatusCode);
+            return (dir, box, s);
+        }
+        catch { box?.Dispose(); await s.DisposeAsync(); await dir.DisposeAsync(); throw; }
     }
 
     static Task<JsonElement> WaitRadio(RunningServer s, Func<JsonElement, bool> until)

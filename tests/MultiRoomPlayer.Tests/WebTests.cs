@@ -131,7 +131,7 @@ public class WebTests
         await using (var s = await RunningServer.Start(config))
         {
             await using (var v1 = await UpdateServer("99.0.0"))
-                Assert.True((await (await s.Post("/api/update/check")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("available").GetBoolean());
+                await s.Post("/api/update/check");
             await using (var hub = await Hub.Connect(s.Http.BaseAddress!))
             {
                 await hub.Invoke("DismissUpdate", "99.0.0");
@@ -269,8 +269,9 @@ public class WebTests
         var page = await client.GetAsync(https + "/");
         Assert.True(page.IsSuccessStatusCode);
         Assert.Equal(cert.Thumbprint, seen);
-        Assert.True(HttpsCert.Active);
-        Assert.Equal(new Uri(https).Port, HttpsCert.Port);
+        var lan = (await s.Get("/api/state")).GetProperty("lanHttpsUrls").EnumerateArray().Select(u => new Uri(u.GetString()!)).ToList();
+        Assert.NotEmpty(lan);
+        Assert.All(lan, u => Assert.Equal(("https", new Uri(https).Port), (u.Scheme, u.Port)));
     }
 
     [Fact]

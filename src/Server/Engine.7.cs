@@ -51,6 +51,9 @@ internal sealed partial class Engine
                 m.Album = NullIfEmpty(f.Tag.Album);
                 m.Duration = Math.Round(f.Properties?.Duration.TotalSeconds ?? 0, 1);
                 m.Picture = f.Tag.Pictures.Length > 0;
+                // TagLib counts MP3s with a LAME "Info" header twice; the decoder's length is the one playback shows.
+                if (Path.GetExtension(t.Path).Equals(".mp3", StringComparison.OrdinalIgnoreCase))
+                { using var mp3 = new Mp3Stream(t.Path); m.Duration = Math.Round(mp3.Length.TotalSeconds, 1); }
             }
             catch (Exception e) { Log($"Tags {Path.GetFileName(t.Path)}: {e.Message}"); }
             batch[t.Path] = m;

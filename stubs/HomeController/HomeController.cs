@@ -131,12 +131,12 @@ public sealed class HomeController : IDisposable
         return Request("PUT", "/characteristics", JsonSerializer.SerializeToUtf8Bytes(new { characteristics = new[] { row } }), "application/hap+json").status;
     }
 
-    /// <summary>The next EVENT's characteristics, or null when none arrives in time.</summary>
+    /// <summary>The next EVENT's characteristics, or null when none arrives in time or the bridge has hung up.</summary>
     public JsonElement? NextEvent(TimeSpan timeout)
     {
         using var cts = new CancellationTokenSource(timeout);
         try { return _events.Reader.ReadAsync(cts.Token).AsTask().GetAwaiter().GetResult(); }
-        catch (OperationCanceledException) { return null; }
+        catch (Exception e) when (e is OperationCanceledException or ChannelClosedException) { return null; }
     }
 
     static JsonElement Json((int status, byte[] body) r) =>

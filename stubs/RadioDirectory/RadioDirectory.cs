@@ -7,6 +7,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 
@@ -53,6 +54,7 @@ public sealed class DirectoryServer : IAsyncDisposable
         Console.WriteLine($"directory {server.BaseUrl}, streams {server.StreamUrl}");
         var done = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e => { e.Cancel = true; done.TrySetResult(); });
         await done.Task;
     }
 

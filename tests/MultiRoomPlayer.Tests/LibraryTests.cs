@@ -31,7 +31,7 @@ public class LibraryTests
     static string[] Tags(string title, string artist, string album) => ["-metadata", "title=" + title, "-metadata", "artist=" + artist, "-metadata", "album=" + album];
 
     /// <summary>
-    /// The MP3 has no LAME "Info" frame: TagLib 2.3 takes the bitrate of the one ffmpeg writes, a wrong length.
+    /// The MP3s carry the LAME "Info" header ffmpeg writes by default, as most real files do.
     /// Album A: MP3 and FLAC with tags and an embedded cover; Album B: Ogg Vorbis with tags, cover.jpg
     /// and list.m3u; an untagged MP3 in the root; a folder without audio. Tests only read it.
     /// </summary>
@@ -41,7 +41,7 @@ public class LibraryTests
         var pic = Path.Combine(dir, "pic.jpg");
         Picture(pic, 64, 64);
         Picture(Path.Combine(dir, "Album B", "cover.jpg"), 90, 60);
-        Tone(Path.Combine(dir, "Album A", "01 - Eins.mp3"), 3, 44100, ["-i", pic, "-map", "0", "-map", "1", "-c:v", "copy", "-id3v2_version", "3", "-write_xing", "0", .. Tags("Erster", "Anna", "Alpha")]);
+        Tone(Path.Combine(dir, "Album A", "01 - Eins.mp3"), 3, 44100, ["-i", pic, "-map", "0", "-map", "1", "-c:v", "copy", "-id3v2_version", "3", .. Tags("Erster", "Anna", "Alpha")]);
         Tone(Path.Combine(dir, "Album A", "02 - Zwei.flac"), 2, 48000, ["-i", pic, "-map", "0", "-map", "1", "-c:v", "copy", "-disposition:v", "attached_pic", .. Tags("Zweiter", "Anna", "Alpha")]);
         Tone(Path.Combine(dir, "Album B", "drei.ogg"), 2, 44100, ["-c:a", "libvorbis", .. Tags("Dritter", "Bert", "Beta")]);
         Tone(Path.Combine(dir, "04 - Wurzel.mp3"), 1);
@@ -78,6 +78,7 @@ public class LibraryTests
         var flac = byTitle["Zweiter"];
         Assert.Equal(("Anna", "Alpha", "Album A"), (flac.GetProperty("artist").GetString(), flac.GetProperty("album").GetString(), flac.GetProperty("folder").GetString()));
         Assert.InRange(flac.GetProperty("duration").GetDouble(), 1.9, 2.1);
+        Assert.InRange(byTitle["Erster"].GetProperty("duration").GetDouble(), 2.9, 3.2);
         Assert.Equal("Beta", byTitle["Dritter"].GetProperty("album").GetString());
         Assert.Equal("", byTitle["Wurzel"].GetProperty("folder").GetString());
 

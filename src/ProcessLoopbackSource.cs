@@ -173,6 +173,7 @@ namespace MultiRoomPlayer
         readonly Thread _thread;
         readonly Process? _target;
         Exception? _startError;
+        volatile Exception? _captureError;
         long _captured;
         int _underruns;
         int _disposed;
@@ -203,10 +204,11 @@ namespace MultiRoomPlayer
 
         /// <summary>
         /// Always returns the full aligned length: missing bytes are zero-filled, so the caller
-        /// gets silence instead of a short read.
+        /// gets silence instead of a short read. A capture error is thrown while the target runs.
         /// </summary>
         public int Read(byte[] buffer)
         {
+            if (_captureError is { } fehler && !TargetExited) ExceptionDispatchInfo.Throw(fehler);
             // 4-byte aligned whatever buffer length the caller uses.
             int wanted = buffer.Length & ~(OutBlock - 1);
             int served;
@@ -309,8 +311,9 @@ namespace MultiRoomPlayer
             _ready.Set();
 
             // An exception here, for example when the target program ends, just stops capturing;
-            // Stop and release still run.
-            try { Capture(capture); } catch { /* Programm beendet: nichts mehr zu hören */ }
+            // Stop and release still run. The error is kept: Read throws it while the target still
+            // runs, and serves silence once the target has ended.
+            try { Capture(capture); } catch (Exception fehler) { _captureError = fehler; }
             finally { Release(client, capture, started: true); }
         }
 

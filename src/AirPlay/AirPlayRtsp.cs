@@ -102,7 +102,7 @@ sealed class RtspConnection : IDisposable
     public RtspConnection(string host, int port)
     {
         _tcp = new TcpClient { NoDelay = true };
-        _tcp.Connect(host, port);
+        try { _tcp.Connect(host, port); } catch { _tcp.Dispose(); throw; }
         // Set after Connect, so it only bounds reads, not the connection attempt.
         _tcp.ReceiveTimeout = 10000;
         _net = _tcp.GetStream();

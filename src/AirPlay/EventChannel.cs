@@ -28,7 +28,7 @@ internal sealed class EventChannel : IDisposable
         // info string, so swapping them breaks decryption on both ends.
         _writeKey = H("Events-Read-Encryption-Key", sharedSecret);
         _readKey = H("Events-Write-Encryption-Key", sharedSecret);
-        _tcp.Connect(host, port);
+        try { _tcp.Connect(host, port); } catch { _tcp.Dispose(); throw; }
         new Thread(Loop) { IsBackground = true, Name = "AirPlay-Events" }.Start();
     }
 
@@ -78,7 +78,7 @@ internal sealed class EventChannel : IDisposable
                 }
             }
         }
-        catch { }
+        catch (Exception e) { _log($"Event-Kanal beendet: {e.Message}"); }
     }
 
     /// Kurzbeschreibung des Bodys fürs Log: Bplist lesbar (gekürzt), sonst nur die Länge.

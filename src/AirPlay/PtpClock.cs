@@ -100,7 +100,7 @@ internal static class PtpClock
             // DualMode lets one IPv6 socket also receive IPv4. Those senders then appear as
             // ::ffff-mapped addresses, which Key normalises.
             var udp = new UdpClient(AddressFamily.InterNetworkV6) { Client = { DualMode = true } };
-            udp.Client.Bind(new IPEndPoint(IPAddress.IPv6Any, port));
+            try { udp.Client.Bind(new IPEndPoint(IPAddress.IPv6Any, port)); } catch { udp.Dispose(); throw; }
             return udp;
         }
         catch (SocketException e) when (e.SocketErrorCode is SocketError.ProtocolNotSupported or SocketError.AddressFamilyNotSupported)

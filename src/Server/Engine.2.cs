@@ -253,8 +253,8 @@ namespace MultiRoomPlayer.Server
                         radio = v.Radio, system = v.System, current = v.Current, position = v.Position,
                         duration = v.Duration, volume = v.Volume, status = v.Status, queue = v.Queue.Count,
                         devices = v.Devices }),
-                    devices = _devices.Select(d => new { host = d.Host, name = d.Name, zone = d.Zone, volume = d.Volume }),
-                    favorites = _favorites.Select(f => new { uuid = f.Uuid, name = f.Name })
+                    devices = _devices.Select(d => new { host = d.Host, name = d.Name, zone = d.Zone, volume = d.Volume }).ToList(),
+                    favorites = _favorites.Select(f => new { uuid = f.Uuid, name = f.Name }).ToList()
                 };
             }
         }

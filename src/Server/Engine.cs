@@ -60,7 +60,8 @@ sealed partial class Engine
     public Engine(string musicDir, string configDir)
     {
         ConfigDir = configDir;
-        _musicDir = musicDir;
+        // Full, as the playlists resolve their entries, so a relative MUSIC_DIR finds their tracks.
+        _musicDir = Path.GetFullPath(musicDir);
         _settingsPath = Path.Combine(configDir, "settings.json");
         _playlistDir = Path.Combine(configDir, "playlists");
         _artDir = Path.Combine(configDir, "thumbs");
@@ -175,8 +176,8 @@ sealed partial class Engine
     {
         try
         {
-            // The snapshot is built under the lock but serialized and written outside it; write
-            // failures are swallowed so settings are simply not persisted.
+            // The snapshot is built under the lock but serialized and written outside it; a write
+            // failure is logged, and the settings stay as they are in memory.
             SavedSettings s; lock (_gate) s = new SavedSettings
             {
                 MusicDir = Platform == "docker" ? null : _musicDir,
@@ -191,7 +192,7 @@ sealed partial class Engine
             };
             SecureStore.WriteText(_settingsPath, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch { }
+        catch (Exception ex) { Log("Einstellungen nicht gespeichert: " + ex.Message); }
     }
 
     // ---------------------------------------------------------------- Bibliothek / Suche
@@ -267,7 +268,7 @@ sealed partial class Engine
         // The "*.m3u*" pattern also matches other endings, hence the exact check; a list that
         // fails to read is logged and skipped, M3u.Read returning null skips it silently.
         try { if (Directory.Exists(_playlistDir))
-            foreach (var f in Directory.EnumerateFiles(_playlistDir, "*.m3u*").Where(f => f.EndsWith(".m3u") || f.EndsWith(".m3u8")).Order(StringComparer.OrdinalIgnoreCase))
+            foreach (var f in Directory.EnumerateFiles(_playlistDir, "*.m3u*").Where(f => f.EndsWith(".m3u", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase)).Order(StringComparer.OrdinalIgnoreCase))
             { try { var name = Path.GetFileNameWithoutExtension(f); var paths = M3u.Read(f, _musicDir, true); if (paths != null) lists.Add(new PlaylistFile { Id = "u:" + name, Name = name, File = f, Paths = paths }); } catch (Exception ex) { Log($"Wiedergabeliste {f}: {ex.Message}"); } } } catch { }
         lock (_gate) { _userLists = lists; _playlistsVersion++; }
     }

@@ -68,7 +68,7 @@ internal static class M3u
             if (p.Length == 0 || p.StartsWith('#')) continue;
 
             if (p.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
-                p = Uri.UnescapeDataString(new Uri(p).LocalPath);
+                p = new Uri(p).LocalPath;
 
             if (p.Contains("://")) continue; // Streams gibt es im Server vorerst nicht
 

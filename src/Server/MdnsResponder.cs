@@ -96,12 +96,12 @@ internal sealed class MdnsResponder : IDisposable
         catch { }
         foreach (var l in found)
         {
-            // Joining the group is done only once per address; _joined is never cleared, so an
-            // address that comes back later is not joined again.
+            // Joining the group is done only once per address; only a failed join is forgotten,
+            // so the next refresh tries it again, but an address that comes back is not rejoined.
             if (!_joined.Add(l.ip)) continue;
             try { _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
                     new MulticastOption(Group, l.ip)); }
-            catch (Exception e) { _log($"mDNS: Beitritt auf {l.ip} fehlgeschlagen: {e.Message}"); }
+            catch (Exception e) { _joined.Remove(l.ip); _log($"mDNS: Beitritt auf {l.ip} fehlgeschlagen: {e.Message}"); }
         }
         // The whole list is replaced in one assignment, so senders iterate either the old list or
         // the new one.

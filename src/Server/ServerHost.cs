@@ -86,7 +86,7 @@ internal static class ServerHost
         {
             OnPrepareResponse = ctx => ctx.Context.Response.Headers.CacheControl =
                 ctx.File.Name == "index.html" ? "no-cache"
-                : (Regex.IsMatch(ctx.File.Name, @"-[A-Z0-9]{8,}\.(js|css)$") ? "public, max-age=31536000, immutable" : "public, max-age=3600"),
+                : (Regex.IsMatch(ctx.File.Name, @"-[A-Za-z0-9]{8,}\.(js|css)$") ? "public, max-age=31536000, immutable" : "public, max-age=3600"),
         };
         app.UseStaticFiles(staticFiles);
         // Optional authentication (off until a password is set): the page may always load so the

@@ -127,7 +127,9 @@ internal sealed partial class Engine
               return buf.Length;
             }, cts.Token);
           }
-          catch (Exception e) when (e is not IOException and not System.Net.Sockets.SocketException)
+          // Before the source is open, an error is the file's (deleted, unreadable) and skips the
+          // track; later, IO and socket errors are the speakers' and end the session.
+          catch (Exception e) when (_source is null || e is not IOException and not System.Net.Sockets.SocketException)
           {
             lock (_gate) _status = "Übersprungen: " + e.Message;
           }

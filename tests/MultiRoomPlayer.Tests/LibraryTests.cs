@@ -182,9 +182,10 @@ public class LibraryTests
     [Fact]
     public async Task UserPlaylistsAreSavedEditedRenamedDeletedAndSurviveARestart()
     {
-        var config = RunningServer.NewDir();
+        // The music folder given relative, as README's start does.
+        var (config, music) = (RunningServer.NewDir(), Path.GetRelativePath(Environment.CurrentDirectory, Music.Value));
         int a, b, c;
-        await using (var s = await Scanned(config))
+        await using (var s = await Scanned(config, music))
         {
             (a, b, c) = (await Id(s, "Erster"), await Id(s, "Zweiter"), await Id(s, "Dritter"));
             var mix = (await (await s.Post("/api/playlist/save?name=Mix", new[] { a, 999 })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
@@ -199,7 +200,7 @@ public class LibraryTests
             Assert.Equal(HttpStatusCode.NotFound, (await s.Post("/api/playlist/delete?id=u:Weg")).StatusCode);
             await s.Post("/api/playlist/save?name=Solo", new[] { b });
         }
-        await using var r = await Scanned(config);
+        await using var r = await Scanned(config, music);
         var lists = (await r.Get("/api/playlists")).EnumerateArray().ToList();
         Assert.Equal(["Mix", "Solo"], lists.Select(l => l.GetProperty("name").GetString()));
         Assert.Equal(7, lists[0].GetProperty("duration").GetDouble(), 0);

@@ -214,6 +214,12 @@ public class PlaybackTests : IDisposable
         Assert.Equal("Ende der Wiedergabeliste", end.GetProperty("status").GetString());
         var audio = speaker.Samples();
         Assert.Equal(880, Tone(audio, audio.Length / 2 - 8820, 440, 660, 880));
+        // A track whose file is gone is skipped; the session plays on with the one after it.
+        File.Delete(Path.Combine(s.MusicDir, "660.flac"));
+        await Ok(s, $"/api/play?id={ids[440]}");
+        await s.WaitState(st => Current(st) == ids[440] && st.GetProperty("playing").GetBoolean());
+        await Ok(s, "/api/next");
+        await s.WaitState(st => Current(st) == ids[880] && st.GetProperty("playing").GetBoolean());
     }
 
     [Fact]

@@ -114,6 +114,10 @@ public class WebTests
         }
         await using var again = await RunningServer.Start(config);
         Assert.Equal(["c", "a"], Favs(await again.Get("/api/state")));
+        // The widget's state is a snapshot: a favourite added before it is serialized is not in it.
+        var widget = again.Engine.WidgetState();
+        again.Engine.SetFavorite(Station("d"), true);
+        Assert.Equal(["c", "a"], Favs(JsonSerializer.SerializeToElement(widget)));
     }
 
     /// <summary>The update server's stand-in, where LicenceTests points MRP_LICENSE_URL for the whole run.</summary>

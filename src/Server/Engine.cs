@@ -60,8 +60,9 @@ sealed partial class Engine
     public Engine(string musicDir, string configDir)
     {
         ConfigDir = configDir;
-        // Full, as the playlists resolve their entries, so a relative MUSIC_DIR finds their tracks.
-        _musicDir = Path.GetFullPath(musicDir);
+        // Full, as the playlists resolve their entries, so a relative MUSIC_DIR finds their tracks;
+        // an empty one stays as it is and is reported unreadable at the scan.
+        _musicDir = musicDir.Length == 0 ? musicDir : Path.GetFullPath(musicDir);
         _settingsPath = Path.Combine(configDir, "settings.json");
         _playlistDir = Path.Combine(configDir, "playlists");
         _artDir = Path.Combine(configDir, "thumbs");

@@ -9,7 +9,7 @@ using Xunit;
 namespace MultiRoomPlayer.Tests;
 
 /// <summary>
-/// The zones as AirPlay receivers (issue 8): the program's own sender (RaopGroup) plays into a
+/// The zones as AirPlay receivers: the program's own sender (RaopGroup) plays into a
 /// zone's receiver on the machine's network address, and the zone's speaker stand-in gets the audio.
 /// </summary>
 public class AirPlayInputTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace MultiRoomPlayer.Tests;
 
 /// <summary>
-/// Playing the library on AirPlay speakers (issue 4): the speaker stand-in (stubs/Speaker) on its
+/// Playing the library on AirPlay speakers: the speaker stand-in (stubs/Speaker) on its
 /// own loopback address receives what the zones send; its WAV is checked for the track's tone.
 /// </summary>
 public class PlaybackTests : IDisposable

@@ -17,8 +17,6 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities;
-using KeyParameter = Org.BouncyCastle.Crypto.Parameters.KeyParameter;
-using AlgorithmIdentifier = Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier;
 
 namespace MultiRoomPlayer.AirPlay;
 

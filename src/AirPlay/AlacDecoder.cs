@@ -176,40 +176,40 @@ internal sealed class AlacDecoder
 
         for (int i = 0; i < numSamples; i++)
         {
-            int leftU, leftV;
+            int left, right;
             if (channels == 2)
             {
                 if (interlacingLeftWeight != 0)
                 {
-                    leftU = _mixU[i] + _mixV[i] - ((interlacingLeftWeight * _mixV[i]) >> interlacingShift);
-                    leftV = leftU - _mixV[i];
+                    left = _mixU[i] + _mixV[i] - ((interlacingLeftWeight * _mixV[i]) >> interlacingShift);
+                    right = left - _mixV[i];
                 }
                 else
                 {
-                    leftU = _mixU[i];
-                    leftV = _mixV[i];
+                    left = _mixU[i];
+                    right = _mixV[i];
                 }
             }
             else
             {
-                leftU = leftV = _mixU[i];
+                left = right = _mixU[i];
             }
 
             if (bytesShifted >= 0)
             {
                 var sb = new Bits(br.Data) { Pos = bytesShifted + i * shiftBits * channels };
-                leftU = (leftU << shiftBits) | (int)sb.Read(shiftBits);
+                left = (left << shiftBits) | (int)sb.Read(shiftBits);
                 if (channels == 2)
-                    leftV = (leftV << shiftBits) | (int)sb.Read(shiftBits);
+                    right = (right << shiftBits) | (int)sb.Read(shiftBits);
                 else
-                    leftV = leftU;
+                    right = left;
             }
 
             int o = i * 4;
-            pcm[o] = (byte)leftU;
-            pcm[o + 1] = (byte)(leftU >> 8);
-            pcm[o + 2] = (byte)leftV;
-            pcm[o + 3] = (byte)(leftV >> 8);
+            pcm[o] = (byte)left;
+            pcm[o + 1] = (byte)(left >> 8);
+            pcm[o + 2] = (byte)right;
+            pcm[o + 3] = (byte)(right >> 8);
         }
         return numSamples;
     }

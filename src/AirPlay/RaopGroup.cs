@@ -86,29 +86,29 @@ internal sealed class RaopGroup : IDisposable
         var legacyPort = AirPlayDiscovery.LegacyPort(host);
         if (legacyPort == null)
         {
-            RaopSession? alac = null;
+            RaopSession? modern = null;
             try
             {
-                alac = new RaopSession(host, l, 7000, false, latency);
-                alac.Start(volume);
-                return alac;
+                modern = new RaopSession(host, l, 7000, false, latency);
+                modern.Start(volume);
+                return modern;
             }
             catch (Exception ex) when (IsRefused(ex))
             {
-                alac?.Dispose();
+                modern?.Dispose();
                 l?.Invoke("Port 7000 zu - versuche AirPlay 1");
             }
             catch
             {
-                alac?.Dispose();
+                modern?.Dispose();
                 throw;
             }
         }
 
         // A known legacy port wins; otherwise 5000 is used after the fallback from 7000.
-        var pcm = new RaopSession(host, l, legacyPort ?? 5000, true, latency);
-        try { pcm.Start(volume); return pcm; }
-        catch { pcm.Dispose(); throw; }
+        var legacy = new RaopSession(host, l, legacyPort ?? 5000, true, latency);
+        try { legacy.Start(volume); return legacy; }
+        catch { legacy.Dispose(); throw; }
     }
 
     private static bool IsRefused(Exception ex)

@@ -34,12 +34,12 @@ internal sealed class RaopGroup : IDisposable
 
     /// <summary>Verbindet alle Hosts parallel mit demselben Volume.</summary>
     public static RaopGroup Connect(IEnumerable<string> hosts, double volumePercent,
-        Action<string>? log = null, int latency = 66150)
+        Action<string>? log = null, int latency = RaopSession.DefaultLatency)
         => Connect(hosts.Select(h => (h, volumePercent)), log, latency);
 
     /// <summary>Verbindet Hosts mit je eigenem Volume (parallel). Fehlgeschlagene Hosts landen in Failed.</summary>
     public static RaopGroup Connect(IEnumerable<(string Host, double Volume)> devices,
-        Action<string>? log = null, int latency = 66150)
+        Action<string>? log = null, int latency = RaopSession.DefaultLatency)
     {
         var failed = new List<string>();
         // Duplicate hosts are reduced to one before connecting, so each host gets a single

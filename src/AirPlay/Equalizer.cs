@@ -32,7 +32,7 @@ internal sealed class Equalizer
             double db = Math.Clamp(gains[b], -MaxDb, MaxDb), f = Math.Min(Bands[b], 19845d);
             // A is 10^(dB/40). For example, +12 dB gives about 1.995, and 0 dB gives 1, which
             // makes that band pass through unchanged.
-            double A = Math.Pow(10, db / 40), w = 2 * Math.PI * f / 44100, alpha = Math.Sin(w) / (2 * 1.41);
+            double A = Math.Pow(10, db / 40), w = 2 * Math.PI * f / RaopSession.SampleRate, alpha = Math.Sin(w) / (2 * 1.41);
             double cosw = Math.Cos(w), a0 = 1 + alpha / A;
             coef[b] = new[] { (1 + alpha * A) / a0, -2 * cosw / a0, (1 - alpha * A) / a0, -2 * cosw / a0, (1 - alpha / A) / a0 };
         }

@@ -38,9 +38,9 @@ internal static class PtpClock
     /// <summary>
     /// This records the first message of each type per peer, so each type is logged only once.
     /// </summary>
-    private static readonly ConcurrentDictionary<(IPAddress, int), byte>? _seenTypes = new();
+    private static readonly ConcurrentDictionary<(IPAddress, int), byte> _seenTypes = new();
 
-    private static readonly ConcurrentDictionary<(IPAddress, int), long>? _counts = new();
+    private static readonly ConcurrentDictionary<(IPAddress, int), long> _counts = new();
     private static string? _error;
     private static UdpClient? _event, _general;
     private static int _users;                              // Sessions, die die Ports halten
@@ -284,8 +284,8 @@ internal static class PtpClock
                 bool peer = IsPeer(remote!.Address);
                 // Messages from unknown senders are neither counted, logged nor answered. They are
                 // still passed on to Received.
-                if (msg.Length != 0 && peer) _counts!.AddOrUpdate((Key(remote.Address), msg[0] & 0x0F), 1, (_, n) => n + 1);
-                if (msg.Length != 0 && peer && _seenTypes!.TryAdd((Key(remote.Address), msg[0] & 0x0F), 0))
+                if (msg.Length != 0 && peer) _counts.AddOrUpdate((Key(remote.Address), msg[0] & 0x0F), 1, (_, n) => n + 1);
+                if (msg.Length != 0 && peer && _seenTypes.TryAdd((Key(remote.Address), msg[0] & 0x0F), 0))
                     Log?.Invoke($"PTP: {TypeName(msg[0] & 0x0F)} von {Key(remote.Address)} (Port {port})" +
                         (msg.Length >= 53 && (msg[0] & 0x0F) == 0xB ? $", Priorität {msg[47]}/{msg[52]}" : ""));
 
@@ -312,7 +312,7 @@ internal static class PtpClock
 
     /// <summary>Anzahl der empfangenen PTP-Nachrichten je Typ für einen Peer, fürs Log.</summary>
     public static string Stats(IPAddress peer) =>
-        string.Join(", ", _counts!.Where(kv => kv.Key.Item1.Equals(Key(peer))).OrderBy(kv => kv.Key.Item2).Select(kv => $"{TypeName(kv.Key.Item2)} {kv.Value}"));
+        string.Join(", ", _counts.Where(kv => kv.Key.Item1.Equals(Key(peer))).OrderBy(kv => kv.Key.Item2).Select(kv => $"{TypeName(kv.Key.Item2)} {kv.Value}"));
 
     private static string TypeName(int type) => type switch
     {

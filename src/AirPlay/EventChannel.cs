@@ -58,7 +58,7 @@ internal sealed class EventChannel : IDisposable
                 net.ReadExactly(ct); net.ReadExactly(tag);
                 var data = new byte[n];
                 using (var cc = new ChaCha20Poly1305(_readKey))
-                { ulong rc = _rc++; cc.Decrypt(Nonce(rc), ct, tag, data, len); }
+                { cc.Decrypt(Nonce(_rc++), ct, tag, data, len); }
                 // One decrypted frame may hold a partial request or several requests, so plaintext
                 // is collected until TryTakeRequest finds a whole one.
                 buf.AddRange(data);
@@ -73,7 +73,7 @@ internal sealed class EventChannel : IDisposable
                     var hdr = new byte[2]; BinaryPrimitives.WriteUInt16LittleEndian(hdr, (ushort)resp.Length);
                     var ct2 = new byte[resp.Length]; var tag2 = new byte[16];
                     using (var cc = new ChaCha20Poly1305(_writeKey))
-                    { ulong wc = _wc++; cc.Encrypt(Nonce(wc), resp, ct2, tag2, hdr); }
+                    { cc.Encrypt(Nonce(_wc++), resp, ct2, tag2, hdr); }
                     net.Write([.. hdr, .. ct2, .. tag2]);
                 }
             }

@@ -204,10 +204,10 @@ namespace MultiRoomPlayer.Server
             if (Art(id) is not { } art) return null;
             try
             {
-                using var src = SKBitmap.Decode(art.Item1);
+                using var src = SKBitmap.Decode(art.data);
                 // Bytes SkiaSharp cannot decode are passed through unchanged, with the original
                 // MIME type, instead of failing the request.
-                if (src == null) return (art.Item1, art.Item2, etag);
+                if (src == null) return (art.data, art.type, etag);
                 // Cropping to the shorter side keeps a square from the centre; a 1200x800 image
                 // gives side 800 and a crop starting at x=200, y=0.
                 int side = Math.Min(src.Width, src.Height);
@@ -233,7 +233,7 @@ namespace MultiRoomPlayer.Server
             }
             catch
             {
-                return (art.Item1, art.Item2, etag);
+                return (art.data, art.type, etag);
             }
         }
 

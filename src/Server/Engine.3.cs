@@ -238,10 +238,9 @@ internal sealed partial class Engine
                 return;
             }
 
-            int n = Equalizer.Bands.Length;
             // A wrong band count or an all-zero curve clears the equalizer instead of storing a
             // flat one.
-            d.Eq = gains is not null && gains.Length == n && !gains.All(g => g == 0)
+            d.Eq = gains is not null && gains.Length == Equalizer.Bands.Length && !gains.All(g => g == 0)
                 ? gains.Select(g => Math.Clamp(g, -12, 12)).ToArray()
                 : null;
             Equalizer.Set(host, d.Eq); // live auf dem Stream — hörbar beim Verstellen

@@ -241,7 +241,7 @@ internal sealed partial class Engine
             // A wrong band count or an all-zero curve clears the equalizer instead of storing a
             // flat one.
             d.Eq = gains is not null && gains.Length == Equalizer.Bands.Length && !gains.All(g => g == 0)
-                ? gains.Select(g => Math.Clamp(g, -12, 12)).ToArray()
+                ? gains.Select(g => Math.Clamp(g, -Equalizer.MaxDb, Equalizer.MaxDb)).ToArray()
                 : null;
             Equalizer.Set(host, d.Eq); // live auf dem Stream — hörbar beim Verstellen
         }

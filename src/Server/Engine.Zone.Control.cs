@@ -142,7 +142,7 @@ internal sealed partial class Engine
 			{
 				using var src = new RadioSource(station.Url);
 				_radioSrc = src;
-				using var session = RaopGroup.Connect(devices, Log, 66150);
+				using var session = RaopGroup.Connect(devices, Log, AirPlayLatency.NormalSamples);
 				_session = session;
 				var down = session.Failed.Count == 0 ? ""
 					: " · nicht erreichbar: " + string.Join(", ", session.Failed.Select(f => f.Split(':')[0]));
@@ -221,14 +221,14 @@ internal sealed partial class Engine
 					_status = devices.Count == 1 ? "Verbinde …" : $"Verbinde mit {devices.Count} Lautsprechern …";
 				}
 				stop = _stopCts = new CancellationTokenSource();
-				_thread = new Thread(() => SystemLoop(devices, factory, stop.Token, 66150))
+				_thread = new Thread(() => SystemLoop(devices, factory, stop.Token, AirPlayLatency.NormalSamples))
 				{ IsBackground = true, Name = "Systemton" };
 				_thread.Start();
 			}
 		}
 
 		private void SystemLoop(List<(string Ip, double Volume)> devices, Func<IPcmSource> factory,
-			CancellationToken stop, int latency = 66150)
+			CancellationToken stop, int latency = AirPlayLatency.NormalSamples)
 		{
 			try
 			{
@@ -239,7 +239,7 @@ internal sealed partial class Engine
 				using var session = RaopGroup.Connect(devices, Log, latency);
 				// Latency is counted in samples at 44.1 kHz; the default 66150 is 1.5 s, and e.g.
 				// 22050 logs as 500 ms.
-				if (latency != 66150)
+				if (latency != AirPlayLatency.NormalSamples)
 					Log($"Verzögerung {AirPlayLatency.Name(latency)}: {latency * 1000 / 44100} ms");
 				_session = session;
 				var down = session.Failed.Count == 0 ? ""

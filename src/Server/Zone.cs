@@ -13,7 +13,7 @@ internal sealed partial class Engine
       (IAudioFile Target, TrackInfo Info, long FadeIn, long FadeTotal) hand = default;
       try
       {
-        using var session = RaopGroup.Connect(devices, Log, 66150);
+        using var session = RaopGroup.Connect(devices, Log, AirPlayLatency.NormalSamples);
         _session = session;
         var note = session.Failed.Count == 0 ? ""
           : " · nicht erreichbar: " + string.Join(", ", session.Failed.Select(f => f.Split(':')[0]));

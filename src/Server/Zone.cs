@@ -8,7 +8,7 @@ internal sealed partial class Engine
   {
     static readonly TimeSpan FadeOutLength = TimeSpan.FromSeconds(30);
 
-    void PlaybackLoop(List<(string Ip, double Db)> devices, CancellationToken stop)
+    void PlaybackLoop(List<(string Ip, double Volume)> devices, CancellationToken stop)
     {
       (IAudioFile Target, TrackInfo Info, long FadeIn, long FadeTotal) hand = default;
       try

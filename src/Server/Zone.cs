@@ -62,8 +62,8 @@ internal sealed partial class Engine
               // rest einer überblendung: der übernommene titel steigt weiter an
               if (fadeIn.FadeIn > 0 && read > 0)
               {
-                int Nin = read / 4;
-                for (int n = 0; n < Nin; n++)
+                int readFrames = read / 4;
+                for (int n = 0; n < readFrames; n++)
                 {
                   // Resumes the curve a taken-over crossfade left off at: with FadeTotal 441000
                   // and FadeIn 110250 left, the first frame starts at p = 0.75, so the gain does
@@ -71,7 +71,7 @@ internal sealed partial class Engine
                   double p = Math.Min(1d, (double)(fadeIn.FadeTotal - fadeIn.FadeIn + n) / fadeIn.FadeTotal);
                   Mix(buf, n * 4, Math.Sin(p * Math.PI / 2), null, 0);
                 }
-                fadeIn.FadeIn = Math.Max(0, fadeIn.FadeIn - Nin);
+                fadeIn.FadeIn = Math.Max(0, fadeIn.FadeIn - readFrames);
               }
 
               var fade = _crossfade;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using IO = System.IO;
 using System.Text.Json;
 using MultiRoomPlayer.AirPlay;
 

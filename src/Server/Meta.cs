@@ -1,6 +1,6 @@
 namespace MultiRoomPlayer.Server {
     /// <summary>
-    /// Size and Modified are stored next to the tags, presumably to tell when a file changed and
+    /// Size and Modified are stored next to the tags to tell when a file changed and
     /// its tags must be read again.
     /// </summary>
     sealed class TrackMeta {

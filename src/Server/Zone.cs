@@ -8,12 +8,12 @@ internal sealed partial class Engine
   {
     static readonly TimeSpan FadeOutLength = TimeSpan.FromSeconds(30);
 
-    void PlaybackLoop(List<(string Ip, double Db)> devices, CancellationToken stop)
+    void PlaybackLoop(List<(string Ip, double Volume)> devices, CancellationToken stop)
     {
       (IAudioFile Target, TrackInfo Info, long FadeIn, long FadeTotal) hand = default;
       try
       {
-        using var session = RaopGroup.Connect(devices, Log, 66150);
+        using var session = RaopGroup.Connect(devices, Log, AirPlayLatency.NormalSamples);
         _session = session;
         var note = session.Failed.Count == 0 ? ""
           : " · nicht erreichbar: " + string.Join(", ", session.Failed.Select(f => f.Split(':')[0]));
@@ -62,8 +62,8 @@ internal sealed partial class Engine
               // rest einer überblendung: der übernommene titel steigt weiter an
               if (fadeIn.FadeIn > 0 && read > 0)
               {
-                int Nin = read / 4;
-                for (int n = 0; n < Nin; n++)
+                int readFrames = read / 4;
+                for (int n = 0; n < readFrames; n++)
                 {
                   // Resumes the curve a taken-over crossfade left off at: with FadeTotal 441000
                   // and FadeIn 110250 left, the first frame starts at p = 0.75, so the gain does
@@ -71,7 +71,7 @@ internal sealed partial class Engine
                   double p = Math.Min(1d, (double)(fadeIn.FadeTotal - fadeIn.FadeIn + n) / fadeIn.FadeTotal);
                   Mix(buf, n * 4, Math.Sin(p * Math.PI / 2), null, 0);
                 }
-                fadeIn.FadeIn = Math.Max(0, fadeIn.FadeIn - Nin);
+                fadeIn.FadeIn = Math.Max(0, fadeIn.FadeIn - readFrames);
               }
 
               var fade = _crossfade;

@@ -139,7 +139,7 @@ internal static class ServerHost
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
             // 66150 is the latency used when the query value is absent or AirPlayLatency.Parse
             // returns null.
-            using var src = new PushPcmSource(AirPlay.AirPlayLatency.Parse(latency) ?? 66150);
+            using var src = new PushPcmSource(AirPlay.AirPlayLatency.Parse(latency) ?? AirPlay.AirPlayLatency.NormalSamples);
             // Linked to the request abort, and also cancelled when the source raises Closed, so a
             // pending receive ends whether the client disconnects or the zone releases the source.
             using var gone = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);

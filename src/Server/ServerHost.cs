@@ -379,7 +379,7 @@ internal static class ServerHost
         {
             if (await e.RadioIcon(uuid) is not { } icon) return Results.NotFound();
             ctx.Response.Headers.CacheControl = "public, max-age=604800";      // icons are immutable per station
-            return Results.File(icon.Item1, icon.Item2);
+            return Results.File(icon.Data, icon.Mime);
         });
         app.MapPost("/api/radio/play", async (Engine e, string uuid, string? zone) =>
             await e.RadioByUuid(uuid) is { } st ? InZone(e, zone, z => z.PlayRadio(st)) : Results.NotFound());

@@ -139,7 +139,7 @@ internal static class ServerHost
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
             // 66150 is the latency used when the query value is absent or AirPlayLatency.Parse
             // returns null.
-            using var src = new PushPcmSource(AirPlay.AirPlayLatency.Parse(latency) ?? 66150);
+            using var src = new PushPcmSource(AirPlay.AirPlayLatency.Parse(latency) ?? AirPlay.AirPlayLatency.NormalSamples);
             // Linked to the request abort, and also cancelled when the source raises Closed, so a
             // pending receive ends whether the client disconnects or the zone releases the source.
             using var gone = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
@@ -379,7 +379,7 @@ internal static class ServerHost
         {
             if (await e.RadioIcon(uuid) is not { } icon) return Results.NotFound();
             ctx.Response.Headers.CacheControl = "public, max-age=604800";      // icons are immutable per station
-            return Results.File(icon.Item1, icon.Item2);
+            return Results.File(icon.Data, icon.Mime);
         });
         app.MapPost("/api/radio/play", async (Engine e, string uuid, string? zone) =>
             await e.RadioByUuid(uuid) is { } st ? InZone(e, zone, z => z.PlayRadio(st)) : Results.NotFound());

@@ -127,7 +127,7 @@ sealed class HapServer : IDisposable
     static byte[] Json(int status, object body) => Http(status, "application/hap+json", JsonSerializer.SerializeToUtf8Bytes(body));
     static byte[] Tlv(params (byte type, byte[] value)[] items) => Http(200, "application/pairing+tlv8", Tlv8.Encode(items));
 
-    static byte[] TlvError(byte state, byte error) => Tlv((6, [state]), (7, [error]));
+    static byte[] TlvError(byte state, byte error) => Tlv((Tlv8.State, [state]), (Tlv8.Error, [error]));
 
     // ---------------------------------------------------------------- Vorgänge
 
@@ -166,7 +166,7 @@ sealed class HapServer : IDisposable
     byte[] PairSetup(Connection c, byte[] body)
     {
         var tlv = Tlv8.Decode(body);
-        int state = tlv.TryGetValue(0x06, out var m) && m.Length == 1 ? m[0] : 0;
+        int state = tlv.TryGetValue(Tlv8.State, out var m) && m.Length == 1 ? m[0] : 0;
         switch (state)
         {
             case 1:
@@ -183,10 +183,10 @@ sealed class HapServer : IDisposable
                     _setupOwner = c; _setupAt = DateTime.UtcNow;
                 }
                 c.Srp = new SrpServer("Pair-Setup", _store.SetupCode);
-                return Tlv((6, [2]), (3, c.Srp.PublicB), (2, c.Srp.Salt));
+                return Tlv((Tlv8.State, [2]), (Tlv8.PublicKey, c.Srp.PublicB), (Tlv8.Salt, c.Srp.Salt));
 
             case 3:
-                if (c.Srp is null || !tlv.TryGetValue(3, out var pkA) || !tlv.TryGetValue(4, out var mA))
+                if (c.Srp is null || !tlv.TryGetValue(Tlv8.PublicKey, out var pkA) || !tlv.TryGetValue(Tlv8.Proof, out var mA))
                     return TlvError(4, 2);
                 var m2 = c.Srp.Verify(pkA, mA);
                 if (m2 is null)
@@ -200,15 +200,15 @@ sealed class HapServer : IDisposable
                     return TlvError(4, 2);
                 }
                 c.SetupKey = HapCrypto.Hkdf(c.Srp.SessionKey, "Pair-Setup-Encrypt-Salt", "Pair-Setup-Encrypt-Info");
-                return Tlv((6, [4]), (4, m2));
+                return Tlv((Tlv8.State, [4]), (Tlv8.Proof, m2));
 
             case 5:
-                if (c.Srp is null || c.SetupKey is null || !tlv.TryGetValue(5, out var sealed5))
+                if (c.Srp is null || c.SetupKey is null || !tlv.TryGetValue(Tlv8.EncryptedData, out var sealed5))
                     return TlvError(6, 2);
                 var inner = HapCrypto.Open(c.SetupKey, "PS-Msg05", sealed5);
                 if (inner is null) return TlvError(6, 2);
                 var t = Tlv8.Decode(inner);
-                if (!t.TryGetValue(1, out var ctrlId) || !t.TryGetValue(3, out var ctrlKey) || !t.TryGetValue(0x0A, out var ctrlSig))
+                if (!t.TryGetValue(Tlv8.Identifier, out var ctrlId) || !t.TryGetValue(Tlv8.PublicKey, out var ctrlKey) || !t.TryGetValue(TlvSignature, out var ctrlSig))
                     return TlvError(6, 2);
                 var ctrlHkdf = HapCrypto.Hkdf(c.Srp.SessionKey, "Pair-Setup-Controller-Sign-Salt", "Pair-Setup-Controller-Sign-Info");
                 if (!HapCrypto.Verify(ctrlKey, [.. ctrlHkdf, .. ctrlId, .. ctrlKey], ctrlSig)) return TlvError(6, 2);
@@ -222,7 +222,7 @@ sealed class HapServer : IDisposable
                 var mySalt = HapCrypto.Hkdf(c.Srp.SessionKey, "Pair-Setup-Accessory-Sign-Salt", "Pair-Setup-Accessory-Sign-Info");
                 var idBytes = Encoding.UTF8.GetBytes(_store.DeviceId);
                 var sig = HapCrypto.Sign(_store.SecretKey, [.. mySalt, .. idBytes, .. _store.PublicKey]);
-                var sub = Tlv8.Encode((1, idBytes), (3, _store.PublicKey), (0x0A, sig));
+                var sub = Tlv8.Encode((Tlv8.Identifier, idBytes), (Tlv8.PublicKey, _store.PublicKey), (TlvSignature, sig));
                 var sealed6 = HapCrypto.Seal(c.SetupKey, "PS-Msg06", sub);
 
                 c.Srp = null; c.SetupKey = null;
@@ -230,7 +230,7 @@ sealed class HapServer : IDisposable
                 _failedSetups = 0;
                 _log("HomeKit: gekoppelt");
                 PairingChanged?.Invoke();
-                return Tlv((6, [6]), (5, sealed6));
+                return Tlv((Tlv8.State, [6]), (Tlv8.EncryptedData, sealed6));
         }
         // An error reply carries the state that would have answered, which is the request state
         // plus 1. An unknown or missing state 0 replies with state 1.
@@ -240,11 +240,11 @@ sealed class HapServer : IDisposable
     (byte[] response, Action? after) PairVerify(Connection c, byte[] body)
     {
         var tlv = Tlv8.Decode(body);
-        int state = tlv.TryGetValue(0x06, out var m) && m.Length == 1 ? m[0] : 0;
+        int state = tlv.TryGetValue(Tlv8.State, out var m) && m.Length == 1 ? m[0] : 0;
         switch (state)
         {
             case 1:
-                if (!tlv.TryGetValue(3, out var peerPub)) return (TlvError(2, 2), null);
+                if (!tlv.TryGetValue(Tlv8.PublicKey, out var peerPub)) return (TlvError(2, 2), null);
                 var (ownPriv, ownPub) = HapCrypto.NewCurveKey();
                 var shared = HapCrypto.Agree(ownPriv, peerPub);
                 if (shared is null) return (TlvError(2, 2), null);
@@ -253,16 +253,16 @@ sealed class HapServer : IDisposable
                 c.VerifyShared = shared;
                 c.VerifyKey = HapCrypto.Hkdf(shared, "Pair-Verify-Encrypt-Salt", "Pair-Verify-Encrypt-Info");
                 c.VerifyOwn = ownPub; c.VerifyPeer = peerPub;
-                var sealed2 = HapCrypto.Seal(c.VerifyKey, "PV-Msg02", Tlv8.Encode((1, idBytes), (0x0A, sig)));
-                return (Tlv((6, [2]), (3, ownPub), (5, sealed2)), null);
+                var sealed2 = HapCrypto.Seal(c.VerifyKey, "PV-Msg02", Tlv8.Encode((Tlv8.Identifier, idBytes), (TlvSignature, sig)));
+                return (Tlv((Tlv8.State, [2]), (Tlv8.PublicKey, ownPub), (Tlv8.EncryptedData, sealed2)), null);
 
             case 3:
-                if (c.VerifyKey is null || c.VerifyShared is null || !tlv.TryGetValue(5, out var enc))
+                if (c.VerifyKey is null || c.VerifyShared is null || !tlv.TryGetValue(Tlv8.EncryptedData, out var enc))
                     return (TlvError(4, 2), null);
                 var inner = HapCrypto.Open(c.VerifyKey, "PV-Msg03", enc);
                 if (inner is null) return (TlvError(4, 2), null);
                 var t = Tlv8.Decode(inner);
-                if (!t.TryGetValue(1, out var ctrlId) || !t.TryGetValue(0x0A, out var ctrlSig))
+                if (!t.TryGetValue(Tlv8.Identifier, out var ctrlId) || !t.TryGetValue(TlvSignature, out var ctrlSig))
                     return (TlvError(4, 2), null);
                 var controller = Encoding.UTF8.GetString(ctrlId);
                 var p = _store.Find(controller);
@@ -276,7 +276,7 @@ sealed class HapServer : IDisposable
                     {
                         // shared vorher festhalten; erst nach dem Senden wird die Leitung verschlüsselt.
                         var sharedKey = c.VerifyShared;
-                        return (Tlv((6, [4])),
+                        return (Tlv((Tlv8.State, [4])),
                             () => { c.Secure(sharedKey, controller, p.Admin); c.VerifyPeer = c.VerifyShared = c.VerifyKey = c.VerifyOwn = null; });
                     }
                 }
@@ -292,11 +292,11 @@ sealed class HapServer : IDisposable
         var tlv = Tlv8.Decode(body);
         if (!c.Admin) return (TlvError(2, 2), null);   // nur Administratoren dürfen das
 
-        int method = tlv.TryGetValue(0x00, out var m) && m.Length == 1 ? m[0] : -1;
+        int method = tlv.TryGetValue(Tlv8.Method, out var m) && m.Length == 1 ? m[0] : -1;
         switch (method)
         {
             case 3:
-                if (!tlv.TryGetValue(1, out var id) || !tlv.TryGetValue(3, out var key)) return (TlvError(2, 1), null);
+                if (!tlv.TryGetValue(Tlv8.Identifier, out var id) || !tlv.TryGetValue(Tlv8.PublicKey, out var key)) return (TlvError(2, 1), null);
                 var name = Encoding.UTF8.GetString(id);
                 var existing = _store.Find(name);
                 if (existing is not null)
@@ -310,17 +310,17 @@ sealed class HapServer : IDisposable
                 }
                 // Bit 0 of the permissions byte marks an admin. A missing or multi-byte value
                 // means no admin rights.
-                bool admin = tlv.TryGetValue(0x0B, out var perms) && perms.Length == 1 && (perms[0] & 1) != 0;
+                bool admin = tlv.TryGetValue(TlvPermissions, out var perms) && perms.Length == 1 && (perms[0] & 1) != 0;
                 _store.AddOrUpdate(name, key, admin);
                 PairingChanged?.Invoke();
-                return (Tlv((6, [2])), null);
+                return (Tlv((Tlv8.State, [2])), null);
 
             case 4:
-                if (!tlv.TryGetValue(1, out var rid)) return (TlvError(2, 1), null);
+                if (!tlv.TryGetValue(Tlv8.Identifier, out var rid)) return (TlvError(2, 1), null);
                 var removed = Encoding.UTF8.GetString(rid);
                 _store.Remove(removed);
                 _log("HomeKit: Kopplung entfernt");
-                return (Tlv((6, [2])), () =>
+                return (Tlv((Tlv8.State, [2])), () =>
                 {
                     // If the last pairing was removed, every connection is closed, not just the
                     // removed controller's. This happens only after the reply has been sent.
@@ -336,16 +336,16 @@ sealed class HapServer : IDisposable
                 });
 
             case 5:
-                var list = new List<(byte, byte[])> { (6, [2]) };
+                var list = new List<(byte, byte[])> { (Tlv8.State, [2]) };
                 var pairings = _store.All();
                 for (int k = 0; k < pairings.Count; k++)
                 {
                     // Entries after the first are divided by an empty separator item so that
                     // repeated types do not merge into one value.
-                    if (k > 0) list.Add((0xFF, []));
-                    list.Add((1, Encoding.UTF8.GetBytes(pairings[k].Id)));
-                    list.Add((3, Convert.FromBase64String(pairings[k].Key)));
-                    list.Add((0x0B, [(byte)(pairings[k].Admin ? 1 : 0)]));
+                    if (k > 0) list.Add((TlvSeparator, []));
+                    list.Add((Tlv8.Identifier, Encoding.UTF8.GetBytes(pairings[k].Id)));
+                    list.Add((Tlv8.PublicKey, Convert.FromBase64String(pairings[k].Key)));
+                    list.Add((TlvPermissions, [(byte)(pairings[k].Admin ? 1 : 0)]));
                 }
                 return (Tlv(list.ToArray()), null);
         }

@@ -453,7 +453,7 @@ sealed class HapServer : IDisposable
         bool anyError = false;
         // Writes run in ascending Order. Unknown characteristics sort as 0, and OrderBy is stable,
         // so equal orders keep their request order.
-        foreach (var (x, y, elem, ch) in resolved.OrderBy(t => t.ch?.Order ?? 0))
+        foreach (var (aid, iid, elem, ch) in resolved.OrderBy(t => t.ch?.Order ?? 0))
         {
             int status = 0;
             if (ch is null) status = StatusNotFound;
@@ -462,7 +462,7 @@ sealed class HapServer : IDisposable
                 if (elem.TryGetProperty("ev", out var ev))
                 {
                     if (!ch.Perms.Contains("ev")) status = StatusNoNotify;
-                    else c.Subscribe(x, y, ev.ValueKind == JsonValueKind.True || (ev.ValueKind == JsonValueKind.Number && ev.GetInt32() != 0));
+                    else c.Subscribe(aid, iid, ev.ValueKind == JsonValueKind.True || (ev.ValueKind == JsonValueKind.Number && ev.GetInt32() != 0));
                 }
                 // The event subscription is handled before the value. If the subscription was
                 // rejected, the value is not written.
@@ -472,12 +472,12 @@ sealed class HapServer : IDisposable
                     else
                     {
                         try { ch.Set(v); }
-                        catch (Exception e) { _log($"HomeKit: Schreiben {x}.{y} fehlgeschlagen: {e.Message}"); status = StatusCommunication; }
+                        catch (Exception e) { _log($"HomeKit: Schreiben {aid}.{iid} fehlgeschlagen: {e.Message}"); status = StatusCommunication; }
                     }
                 }
             }
             if (status != 0) anyError = true;
-            rows.Add(new { aid = x, iid = y, status });
+            rows.Add(new { aid, iid, status });
         }
         // Full success answers with 204 and no body. Any failure returns every row with its
         // status.

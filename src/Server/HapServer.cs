@@ -455,7 +455,7 @@ sealed class HapServer : IDisposable
         // so equal orders keep their request order.
         foreach (var (aid, iid, elem, ch) in resolved.OrderBy(t => t.ch?.Order ?? 0))
         {
-            int status = 0;
+            int status = StatusOk;
             if (ch is null) status = StatusNotFound;
             else
             {
@@ -466,7 +466,7 @@ sealed class HapServer : IDisposable
                 }
                 // The event subscription is handled before the value. If the subscription was
                 // rejected, the value is not written.
-                if (status == 0 && elem.TryGetProperty("value", out var v))
+                if (status == StatusOk && elem.TryGetProperty("value", out var v))
                 {
                     if (!ch.Perms.Contains("pw") || ch.Set is null) status = StatusReadOnly;
                     else
@@ -476,7 +476,7 @@ sealed class HapServer : IDisposable
                     }
                 }
             }
-            if (status != 0) anyError = true;
+            if (status != StatusOk) anyError = true;
             rows.Add(new { aid, iid, status });
         }
         // Full success answers with 204 and no body. Any failure returns every row with its

@@ -17,7 +17,7 @@ internal sealed class HomeKitBridge : IDisposable
     const string ChOn = "25", ChBrightness = "8", ChRotationSpeed = "29";
     const int IidMain = 8, IidOn = 9, IidLevel = 10;
 
-    readonly Engine _e;
+    readonly Engine _engine;
     readonly HomeKitStore _store;
     readonly int _wantedPort;
     HapServer _server;
@@ -34,7 +34,7 @@ internal sealed class HomeKitBridge : IDisposable
 
     public HomeKitBridge(Engine engine)
     {
-        _e = engine;
+        _engine = engine;
         _store = HomeKitStore.Load(System.IO.Path.Combine(engine.ConfigDir, "homekit.json"));
         // Falls back to 51827 unless HOMEKIT_PORT parses to a value in 1..65535.
         _wantedPort = int.TryParse(Environment.GetEnvironmentVariable("HOMEKIT_PORT"), out var p) && p > 0 && p < 65536 ? p : 51827;
@@ -181,7 +181,7 @@ internal sealed class HomeKitBridge : IDisposable
                 new HapCharacteristic { Iid = 4, Type = ChModel, Format = "string", Get = () => model },
                 new HapCharacteristic { Iid = 5, Type = ChName, Format = "string", Get = () => name },
                 new HapCharacteristic { Iid = 6, Type = ChSerial, Format = "string", Get = () => serial },
-                new HapCharacteristic { Iid = 7, Type = ChFirmware, Format = "string", Get = () => _e.Version }
+                new HapCharacteristic { Iid = 7, Type = ChFirmware, Format = "string", Get = () => _engine.Version }
             }
         };
         // The bridge passes no main service, so it gets only the information service here.
@@ -242,43 +242,43 @@ internal sealed class HomeKitBridge : IDisposable
         // Main player function
         var aid = _store.Aid("player");
         list.Add(Accessory(aid, "MultiRoomPlayer", "Player", "player", Control(kind, "MultiRoomPlayer", aid,
-            () => _e.IsPlaying,
-            on => { if (on != _e.IsPlaying) { if (on) _e.Toggle(); else _e.Pause(); } },
-            () => _e.MasterVolume, v => _e.SetVolume(v))));
+            () => _engine.IsPlaying,
+            on => { if (on != _engine.IsPlaying) { if (on) _engine.Toggle(); else _engine.Pause(); } },
+            () => _engine.MasterVolume, v => _engine.SetVolume(v))));
         // Each output
-        foreach (var device in _e.DeviceList())
+        foreach (var device in _engine.DeviceList())
         {
             var host = device.Host;
             var aid2 = _store.Aid("dev:" + host);
             var name = CleanName(device.Name, "Speaker");
             list.Add(Accessory(aid2, name, "AirPlay 2 Speaker", host, Control(kind, name, aid2,
-                () => _e.IsPlaying && _e.DeviceList().Any(x => x.Host == host && x.Selected),
+                () => _engine.IsPlaying && _engine.DeviceList().Any(x => x.Host == host && x.Selected),
                 on =>
                 {
-                    _e.SetDevice(host, on, null);
+                    _engine.SetDevice(host, on, null);
                     // Turning an output on also starts playback when nothing is playing, since the
                     // output reports on only while playing.
-                    if (on && !_e.IsPlaying) _e.Toggle();
+                    if (on && !_engine.IsPlaying) _engine.Toggle();
                 },
-                () => (int)Math.Round(_e.DeviceList().FirstOrDefault(x => x.Host == host)?.Volume ?? 0),
-                v => _e.SetDevice(host, null, v))));
+                () => (int)Math.Round(_engine.DeviceList().FirstOrDefault(x => x.Host == host)?.Volume ?? 0),
+                v => _engine.SetDevice(host, null, v))));
         }
         // Favourite radio stations
         if (_store.Radio)
-            foreach (var station in _e.Favorites().Take(40))
+            foreach (var station in _engine.Favorites().Take(40))
             {
                 var aid3 = _store.Aid("radio:" + station.Uuid);
                 var name = CleanName(station.Name, "Radio");
                 list.Add(Accessory(aid3, name, "Radio", station.Uuid.Length > 0 ? station.Uuid : name, Control("switch", name, aid3,
-                    () => _e.IsPlaying && _e.CurrentStationUuid == station.Uuid,
-                    on => { if (on) _e.PlayRadio(station); else if (_e.CurrentStationUuid == station.Uuid) _e.Pause(); })));
+                    () => _engine.IsPlaying && _engine.CurrentStationUuid == station.Uuid,
+                    on => { if (on) _engine.PlayRadio(station); else if (_engine.CurrentStationUuid == station.Uuid) _engine.Pause(); })));
             }
         // A tile to skip to the next track
         if (_store.Next)
         {
             var aid4 = _store.Aid("next");
             list.Add(Accessory(aid4, "Next Track", "Button", "next", Control("switch", "Next Track", aid4,
-                () => false, on => { if (on) _e.Skip(1); })));
+                () => false, on => { if (on) _engine.Skip(1); })));
         }
         // Replaced as a whole list so readers holding the old reference keep a consistent set.
         _accessories = list;
@@ -289,8 +289,8 @@ internal sealed class HomeKitBridge : IDisposable
         // Any change to kind, options, output names or hosts, or station names changes this string
         // and forces a rebuild.
         return $"{_store.Kind}|{_store.Radio}|{_store.Next}|" +
-            string.Join(';', _e.DeviceList().Select(d => d.Host + "=" + d.Name)) + "|" +
-            (_store.Radio ? string.Join(';', _e.Favorites().Take(40).Select(f => f.Uuid + "=" + f.Name)) : "");
+            string.Join(';', _engine.DeviceList().Select(d => d.Host + "=" + d.Name)) + "|" +
+            (_store.Radio ? string.Join(';', _engine.Favorites().Take(40).Select(f => f.Uuid + "=" + f.Name)) : "");
     }
 
     void Tick()

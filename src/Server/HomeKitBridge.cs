@@ -240,8 +240,8 @@ internal sealed class HomeKitBridge : IDisposable
         bridge.Services.Add(new HapService { Iid = 8, Type = SvcProtocol, Characteristics = { new HapCharacteristic { Iid = 9, Type = ChVersion, Format = "string", Get = () => "1.1.0" } } });
         list.Add(bridge);
         // Main player function
-        var aid = _store.Aid("player");
-        list.Add(Accessory(aid, "MultiRoomPlayer", "Player", "player", Control(kind, "MultiRoomPlayer", aid,
+        var playerAid = _store.Aid("player");
+        list.Add(Accessory(playerAid, "MultiRoomPlayer", "Player", "player", Control(kind, "MultiRoomPlayer", playerAid,
             () => _engine.IsPlaying,
             on => { if (on != _engine.IsPlaying) { if (on) _engine.Toggle(); else _engine.Pause(); } },
             () => _engine.MasterVolume, v => _engine.SetVolume(v))));
@@ -249,9 +249,9 @@ internal sealed class HomeKitBridge : IDisposable
         foreach (var device in _engine.DeviceList())
         {
             var host = device.Host;
-            var aid2 = _store.Aid("dev:" + host);
+            var deviceAid = _store.Aid("dev:" + host);
             var name = CleanName(device.Name, "Speaker");
-            list.Add(Accessory(aid2, name, "AirPlay 2 Speaker", host, Control(kind, name, aid2,
+            list.Add(Accessory(deviceAid, name, "AirPlay 2 Speaker", host, Control(kind, name, deviceAid,
                 () => _engine.IsPlaying && _engine.DeviceList().Any(x => x.Host == host && x.Selected),
                 on =>
                 {
@@ -267,17 +267,17 @@ internal sealed class HomeKitBridge : IDisposable
         if (_store.Radio)
             foreach (var station in _engine.Favorites().Take(40))
             {
-                var aid3 = _store.Aid("radio:" + station.Uuid);
+                var stationAid = _store.Aid("radio:" + station.Uuid);
                 var name = CleanName(station.Name, "Radio");
-                list.Add(Accessory(aid3, name, "Radio", station.Uuid.Length > 0 ? station.Uuid : name, Control("switch", name, aid3,
+                list.Add(Accessory(stationAid, name, "Radio", station.Uuid.Length > 0 ? station.Uuid : name, Control("switch", name, stationAid,
                     () => _engine.IsPlaying && _engine.CurrentStationUuid == station.Uuid,
                     on => { if (on) _engine.PlayRadio(station); else if (_engine.CurrentStationUuid == station.Uuid) _engine.Pause(); })));
             }
         // A tile to skip to the next track
         if (_store.Next)
         {
-            var aid4 = _store.Aid("next");
-            list.Add(Accessory(aid4, "Next Track", "Button", "next", Control("switch", "Next Track", aid4,
+            var nextTrackAid = _store.Aid("next");
+            list.Add(Accessory(nextTrackAid, "Next Track", "Button", "next", Control("switch", "Next Track", nextTrackAid,
                 () => false, on => { if (on) _engine.Skip(1); })));
         }
         // Replaced as a whole list so readers holding the old reference keep a consistent set.

@@ -292,15 +292,15 @@ internal sealed class MdnsResponder : IDisposable
     {
         var recs = Records(ip).ToList();
         // recs = PTR, SRV, TXT, A, Meta-PTR (Reihenfolge aus Records()).
-        var answersS = new List<Rec>();
-        if (ptr) answersS.Add(recs[0]);
-        if (srv) answersS.Add(recs[1]);
-        if (txt) answersS.Add(recs[2]);
-        if (a) answersS.Add(recs[3]);
-        if (meta) answersS.Add(recs[4]);
+        var answers = new List<Rec>();
+        if (ptr) answers.Add(recs[0]);
+        if (srv) answers.Add(recs[1]);
+        if (txt) answers.Add(recs[2]);
+        if (a) answers.Add(recs[3]);
+        if (meta) answers.Add(recs[4]);
         // Zusatzdatensätze: PTR, SRV, TXT, A, soweit nicht schon beantwortet
-        var additionalS = (ptr || srv || txt) ? recs.Take(4).Where(r => !answersS.Contains(r)).ToList() : [];
-        return (answersS, additionalS);
+        var additional = (ptr || srv || txt) ? recs.Take(4).Where(r => !answers.Contains(r)).ToList() : [];
+        return (answers, additional);
     }
 
     /// <summary>Liegen <paramref name="a"/> und <paramref name="b"/> unter der Maske im selben Subnetz?</summary>

@@ -128,7 +128,7 @@ sealed class MacAudioFile : PcmFile
 		if ( _channels == 2 )
 		{
 			// Example: 2048 stereo frames give 4096 floats, each scaled so 1.0 maps to 32768.
-			for ( int i = 0; i < (long)(ulong)( frames * 2 ); i++ ) Block[i] = _buf[i] * 32768f;
+			for ( int i = 0; i < frames * 2; i++ ) Block[i] = _buf[i] * 32768f;
 		}
 		else
 		{

@@ -42,7 +42,7 @@ internal abstract class PcmFile : IAudioFile, IDisposable
         TotalFrames = Math.Max(0, totalFrames);
         // Input frames consumed per output frame. For example, 48000 Hz gives 1.088 and 22050 Hz
         // gives 0.5.
-        _step = sampleRate / 44100.0;
+        _step = (double)sampleRate / OutRate;
     }
 
     protected void EnsureBlock(int frames)
@@ -54,7 +54,7 @@ internal abstract class PcmFile : IAudioFile, IDisposable
 
     public TimeSpan Length => TotalFrames <= 0 ? TimeSpan.Zero : TimeSpan.FromSeconds((double)TotalFrames / SampleRate);
 
-    public TimeSpan Position => _start + TimeSpan.FromSeconds(_outFrames / 44100.0);
+    public TimeSpan Position => _start + TimeSpan.FromSeconds((double)_outFrames / OutRate);
 
     public void Seek(TimeSpan position)
     {

@@ -213,10 +213,10 @@ internal static class Downmix
 
         // Scales so neither side sums above 1. For LRClr, L sums 1+0.707+0.707=2.414, so L becomes
         // 0.414 and C 0.293. Mono keeps full level on both sides.
-        float sumL = Math.Max(map.Sum(x => x.Item1), map.Sum(x => x.Item2));
-        if (layout != "M" && sumL > 1f)
+        float maxSum = Math.Max(map.Sum(x => x.Item1), map.Sum(x => x.Item2));
+        if (layout != "M" && maxSum > 1f)
             for (int i = 0; i < map.Length; i++)
-                map[i] = (map[i].Item1 / sumL, map[i].Item2 / sumL);
+                map[i] = (map[i].Item1 / maxSum, map[i].Item2 / maxSum);
 
         return map;
     }

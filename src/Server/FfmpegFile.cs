@@ -8,7 +8,7 @@ namespace MultiRoomPlayer.Server {
     /// <summary>FLAC, MP3, Ogg Vorbis, Opus, AAC/M4A, WAV oder Ogg Opus — die gelieferten 44,1-kHz-Stereo-Samples.</summary>
     sealed class FfmpegFile : IAudioFile, IDisposable {
         readonly string _path; readonly bool _mono;
-        System.Diagnostics.Process _proc; Stream _out; long _bytes; TimeSpan _start; volatile string _error; bool _reported;
+        Process _proc; Stream _out; long _bytes; TimeSpan _start; volatile string _error; bool _reported;
 
         public FfmpegFile(string path) {
             if (!File.Exists(path)) throw new FileNotFoundException("Datei nicht gefunden", path);

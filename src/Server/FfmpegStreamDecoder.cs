@@ -7,7 +7,7 @@ using System.Threading;
 namespace MultiRoomPlayer.Server {
     /// <summary>Radiostream per ffmpeg auf 16-Bit-PCM 44,1 kHz Stereo dekodieren.</summary>
     sealed class FfmpegStreamDecoder : IDisposable {
-        readonly System.Diagnostics.Process _proc; readonly Stream _out; readonly Stream _input;
+        readonly Process _proc; readonly Stream _out; readonly Stream _input;
         volatile bool _closed;
         volatile string _error;
         volatile string _inputError;

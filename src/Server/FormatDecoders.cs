@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using TagLib;
 
 namespace MultiRoomPlayer.Server;
 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using TagLib;
 
 namespace MultiRoomPlayer.Server;
 
@@ -42,7 +40,7 @@ internal abstract class PcmFile : IAudioFile, IDisposable
         TotalFrames = Math.Max(0, totalFrames);
         // Input frames consumed per output frame. For example, 48000 Hz gives 1.088 and 22050 Hz
         // gives 0.5.
-        _step = sampleRate / 44100.0;
+        _step = (double)sampleRate / OutRate;
     }
 
     protected void EnsureBlock(int frames)
@@ -54,7 +52,7 @@ internal abstract class PcmFile : IAudioFile, IDisposable
 
     public TimeSpan Length => TotalFrames <= 0 ? TimeSpan.Zero : TimeSpan.FromSeconds((double)TotalFrames / SampleRate);
 
-    public TimeSpan Position => _start + TimeSpan.FromSeconds(_outFrames / 44100.0);
+    public TimeSpan Position => _start + TimeSpan.FromSeconds((double)_outFrames / OutRate);
 
     public void Seek(TimeSpan position)
     {
@@ -213,10 +211,10 @@ internal static class Downmix
 
         // Scales so neither side sums above 1. For LRClr, L sums 1+0.707+0.707=2.414, so L becomes
         // 0.414 and C 0.293. Mono keeps full level on both sides.
-        float sumL = Math.Max(map.Sum(x => x.Item1), map.Sum(x => x.Item2));
-        if (layout != "M" && sumL > 1f)
+        float maxSum = Math.Max(map.Sum(x => x.Item1), map.Sum(x => x.Item2));
+        if (layout != "M" && maxSum > 1f)
             for (int i = 0; i < map.Length; i++)
-                map[i] = (map[i].Item1 / sumL, map[i].Item2 / sumL);
+                map[i] = (map[i].Item1 / maxSum, map[i].Item2 / maxSum);
 
         return map;
     }

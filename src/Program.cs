@@ -13,23 +13,7 @@ using MultiRoomPlayer.Server;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;
-using MediaColor = System.Windows.Media.Color;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using DrawingFont = System.Drawing.Font;
-using DrawingPoint = System.Drawing.Point;
-using DrawingSize = System.Drawing.Size;
-using WFForm = System.Windows.Forms.Form;
-using WFButton = System.Windows.Forms.Button;
-using WFCheckBox = System.Windows.Forms.CheckBox;
-using WFLabel = System.Windows.Forms.Label;
-using WFTextBox = System.Windows.Forms.TextBox;
-using IoFile = System.IO.File;
-using FileShr = System.IO.FileShare;
-using Wnd = System.Windows.Window;
 using Win = System.Windows;
-using Ctrl = System.Windows.Controls;
-using sysdraw = System.Drawing;
 
 namespace MultiRoomPlayer
 {

@@ -332,7 +332,7 @@ namespace MultiRoomPlayer
                 resampler.SetMode(true, 2, false, 64, 32);
                 resampler.SetFilterParms(0.693f, 0.707f);
                 resampler.SetFeedMode(true);
-                resampler.SetRates(48000.0, 44100.0);
+                resampler.SetRates(48000.0, OutRate);
             }
             var wake = new WaitHandle[] { _audioEvent, _stopEvent };
             // Index 1 is the stop event; the 20 ms timeout also polls when no audio event arrives.

@@ -141,7 +141,7 @@ internal sealed class MediaControls
                     var stream = new InMemoryRandomAccessStream();
                     using (var writer = new DataWriter(stream.GetOutputStreamAt(0)))
                     {
-                        writer.WriteBytes(art.Item1);
+                        writer.WriteBytes(art.data);
                         // Blocks until the bytes are committed to the stream.
                         writer.StoreAsync().GetAwaiter().GetResult();
                         // Detaching keeps disposing the writer from closing the stream SMTC will

@@ -183,7 +183,7 @@ internal static class PtpClock
         var h = new byte[length];
         // The low nibble is the message type and the high nibble is majorSdoId 1. For example,
         // Announce 0xB becomes 0x1B.
-        h[0] = (byte)(type | 0x10);                 // majorSdoId 1 (802.1AS)
+        h[0] = (byte)(type | 0x10);                        // majorSdoId 1 (802.1AS)
         h[1] = 0x02;                                      // PTPv2
         BinaryPrimitives.WriteUInt16BigEndian(h.AsSpan(2), (ushort)length);
         BinaryPrimitives.WriteUInt16BigEndian(h.AsSpan(6), (ushort)flags);
